@@ -99,7 +99,7 @@ namespace LanmeLia.Models
                 return $"{commandType},OFF#";
             }
 
-            return $"{commandType},ON,{(int)UploadMethod},{Threshold:F1}#";
+            return $"{commandType},ON,{(int)UploadMethod},{Threshold.ToString("F1", System.Globalization.CultureInfo.InvariantCulture)}#";
         }
 
         /// <summary>
