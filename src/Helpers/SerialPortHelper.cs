@@ -117,7 +117,7 @@ namespace LanmeLia.Helpers
 
 
                 // Define patterns and their corresponding labels
-                Regex regex = new Regex(@"(\w+|POWERLEVEL_OK):([^;]+)", RegexOptions.IgnoreCase);
+                Regex regex = new Regex(@"([\w ]+|POWERLEVEL_OK):([^;]+)", RegexOptions.IgnoreCase);
                 // A value runs up to the next ';'. If a label appears twice, the later value wins.
                 foreach (Match match in regex.Matches(response))
                 {

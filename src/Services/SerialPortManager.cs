@@ -202,6 +202,8 @@ namespace LanmeLia.Services
                         ReadTimeout = 1000,
                         WriteTimeout = 1000
                     };
+                    port.ErrorReceived += Port_ErrorReceived;
+                    port.DataReceived += InternalDataReceived;
 
                     // Fields are only assigned after Open succeeds, so a failed open leaves the
                     // manager with no port.
