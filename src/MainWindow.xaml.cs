@@ -2611,7 +2611,7 @@ namespace LanmeLia
 
         public void ResetNavButtons()
         {
-            var buttons = new[] { DashboardBtn, SystemBtn, GPRSBtn, SMSSettingsBtn, AlarmSettingsBtn, DataAcquisitionBtn, CustomCommandViewBtn, FP_CommandBatchViewBtn, FP_DownloadBatchViewBtn };
+            var buttons = new[] { DashboardBtn, SystemBtn, SystemAutoBtn, GPRSBtn, SMSSettingsBtn, AlarmSettingsBtn, DataAcquisitionBtn, CustomCommandViewBtn, FP_CommandBatchViewBtn, FP_DownloadBatchViewBtn };
             foreach (var btn in buttons)
             {
                 btn.Style = (Style)FindResource("NavButtonStyle");
@@ -3560,6 +3560,7 @@ namespace LanmeLia
         public void SetMainContent(UserControl view)
         {
             MainContentPanel.Content = view;
+            view.Loaded += (s, e) => ApplyConfigurationToChildViews(view);
         }
 
         private void SystemAutoMenuItem_Click(object sender, RoutedEventArgs e)
@@ -3572,6 +3573,11 @@ namespace LanmeLia
         private void ApplyConfigurationToChildViews(DependencyObject? parent)
         {
             if (parent == null) return;
+
+            if (parent is UserControl view && GetViewNameFromType(view.GetType()) is string viewName)
+            {
+                Helpers.DeviceUIConfigHelper.ApplyViewConfiguration(view, viewName);
+            }
 
             for (int i = 0; i < VisualTreeHelper.GetChildrenCount(parent); i++)
             {
