@@ -404,7 +404,7 @@ namespace LanmeLia.Controls
                 // The flag is set in memory before saving. If the save throws, the guide stays
                 // hidden for the rest of this run but may show again on the next start.
                 AppRootSettings.Instance.DetailPageRefreshGuideCompleted = true;
-                AppRootSettings.Instance.SaveToJson("config/settings.json");
+                AppRootSettings.Instance.SaveToJson(AppRootSettings.SettingsFilePath);
             }
             catch
             {

@@ -270,8 +270,8 @@ namespace LanmeLia.Controls
             AddIf(cmdList, IsGroupEnabled("AlarmSettingView", "Power Off Alarm"), alarmView.PowerOffAlarm.GenerateCommand);
             AddIf(cmdList, IsGroupEnabled("AlarmSettingView", "Low Battery Alarm"), alarmView.LowBatteryAlarm.GenerateCommand);
             AddIf(cmdList, IsGroupEnabled("AlarmSettingView", "Over Speed Alarm"), alarmView.OverSpeedAlarm.GenerateCommand);
-            AddIf(cmdList, IsGroupEnabled("AlarmSettingView", "Rapid Acceleration Alarm"), () => alarmView.AccelerationAlarm.GenerateCommand(isAccel: true));
-            AddIf(cmdList, IsGroupEnabled("AlarmSettingView", "Rapid Deceleration Alarm"), () => alarmView.DecelerationAlarm.GenerateCommand(isAccel: false));
+            AddIf(cmdList, IsGroupEnabled("AlarmSettingView", "Rapid Acceleration Alarm"), () => alarmView.AccelerationAlarm.GenerateCommand(isAcceleration: true));
+            AddIf(cmdList, IsGroupEnabled("AlarmSettingView", "Rapid Deceleration Alarm"), () => alarmView.DecelerationAlarm.GenerateCommand(isAcceleration: false));
             AddIf(cmdList, IsGroupEnabled("AlarmSettingView", "Rush Turn Alarm"), alarmView.RushTurnAlarm.GenerateCommand);
             AddIf(cmdList, IsGroupEnabled("AlarmSettingView", "ACC Change Alarm"), alarmView.AccChangeAlarm.GenerateCommand);
             AddIf(cmdList, IsGroupEnabled("AlarmSettingView", "Collision Alarm"), alarmView.CollisionAlarm.GenerateCommand);

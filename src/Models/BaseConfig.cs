@@ -23,7 +23,7 @@ namespace LanmeLia.Models
         /// <summary>
         /// 范围校验：将输入值截断到指定范围
         /// </summary>
-        protected bool TryParseUInt(string? input, out uint result, uint min = 0, uint max = uint.MaxValue)
+        protected static bool TryParseUInt(string? input, out uint result, uint min = 0, uint max = uint.MaxValue)
         {
             // On a successful parse the result is clamped into the range and true is returned. On
             // failure the result is min and false is returned, so callers that ignore the return
@@ -40,7 +40,7 @@ namespace LanmeLia.Models
         /// <summary>
         /// 范围校验：将输入值截断到指定范围
         /// </summary>
-        protected bool TryParseInt(string? input, out int result, int min = int.MinValue, int max = int.MaxValue)
+        protected static bool TryParseInt(string? input, out int result, int min = int.MinValue, int max = int.MaxValue)
         {
             if (int.TryParse(input?.Trim(), out result))
             {
@@ -54,7 +54,7 @@ namespace LanmeLia.Models
         /// <summary>
         /// 从设备响应中提取关键值
         /// </summary>
-        protected string[] ExtractResponseValues(string deviceResponse, string targetKey, int expectedCount = 0)
+        protected static string[] ExtractResponseValues(string deviceResponse, string targetKey, int expectedCount = 0)
         {
             if (string.IsNullOrEmpty(deviceResponse) || string.IsNullOrEmpty(targetKey))
             {
@@ -93,7 +93,7 @@ namespace LanmeLia.Models
         /// <summary>
         /// 范围校验：将输入值截断到指定范围
         /// </summary>
-        protected bool TryParseDouble(string? input, out double result, double min = double.MinValue, double max = double.MaxValue)
+        protected static bool TryParseDouble(string? input, out double result, double min = double.MinValue, double max = double.MaxValue)
         {
             // Parses with the invariant culture, so '.' is always the decimal separator, whatever
             // the system locale.

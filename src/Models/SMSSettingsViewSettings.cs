@@ -742,7 +742,7 @@ namespace LanmeLia.Models
 
             int useDomainValue = UseDomain ? 1 : 0;
             // The enum's numeric value is sent as is, so the GprsProtocol values must match the
-            // device codes. ParseResponse reads 1 back as Tcp.
+            // device codes: 0 is TCP and 1 is UDP, as ParseResponse reads them back.
             int protocolValue = (int)Protocol;
 
             // For example, with domain mode on, "example.com", port 9760 and a protocol value of
@@ -768,8 +768,8 @@ namespace LanmeLia.Models
             UseDomain = useDomain == 1;
             DomainOrIp = domainOrIp;
             Port = port;
-            // Any value other than 1, including a parse failure, is read as UDP.
-            Protocol = protocol == 1 ? GprsProtocol.Tcp : GprsProtocol.Udp;
+            // 1 is read as UDP; any other value, including a parse failure, as TCP.
+            Protocol = protocol == 1 ? GprsProtocol.Udp : GprsProtocol.Tcp;
         }
     }
 }
