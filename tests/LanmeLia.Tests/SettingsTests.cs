@@ -1,4 +1,5 @@
 using System.Collections.ObjectModel;
+using LanmeLia.Helpers;
 using LanmeLia.Models;
 using Xunit;
 
@@ -234,5 +235,59 @@ public class SettingsTests
         {
             File.Delete(path);
         }
+    }
+
+    [Fact]
+    public async Task LoadAllFromDevice_FillsSettingsFromReplies_ReportsEveryStep()
+    {
+        using var device = new FakeDevice(new Dictionary<string, string>
+        {
+            ["MILEAGE#"] = "MILEAGE:ON,10,0000",
+            ["SLEEPMODE#"] = "$sw:1,fmt:sst,time:300min*hh;",
+            ["APN#"] = "APN:cmnet,u,p",
+            ["DEFENSE#"] = "DEFENSE:20",
+            ["DECEL#"] = "DECEL:ON,2,6.5",
+            ["TIMER#"] = "TIMER:30,60",
+            ["PARAM#"] = "$PARAM,SIM:1,GSM:0,GPS:FIXED,Galileo (FIXED)*hh;",
+            ["SENSORSET#"] = "SENSORSET:20,4,5,2",
+        });
+        using var port = device.OpenPort();
+        var helper = new SerialPortHelper("GS915_V1.0");
+        // Settings sent earlier are what the device answers with.
+        var zone = new TimeZoneConfig { TimeZoneEastWest = TimeZoneEastWest.West, TimeZoneHourOffset = 5 };
+        Assert.Equal("OK", helper.SendAndGetResponse(port, zone.GenerateManualTimeZoneCommand()));
+        Assert.Equal("OK", helper.SendAndGetResponse(port, new StaticPointConfig { IsEnabled = true }.GenerateStaticPointCommand()));
+
+        var settings = new AppRootSettings();
+        var log = new List<string>();
+        var steps = new List<(int, int)>();
+        Action<int, int> progress = (step, total) => steps.Add((step, total));
+        AppRootSettings.OnConfigLoadProgress += progress;
+        try
+        {
+            await settings.LoadAllFromDeviceAsync(port, helper, log.Add);
+        }
+        finally
+        {
+            AppRootSettings.OnConfigLoadProgress -= progress;
+        }
+
+        int total = settings.ConfigLoadTotalSteps;
+        Assert.Equal(Enumerable.Range(1, total).Select(step => (step, total)), steps);
+        Assert.Equal(2 * total, log.Count);
+        Assert.Equal(new[] { "[Sent]: MILEAGE#", "[Receive]: MILEAGE:ON,10,0000" }, log.Take(2));
+        Assert.Contains("[Receive]: UNKNOWN CMD!", log);   // unanswered queries leave their defaults
+
+        Assert.True(settings.SystemView.Mileage.IsEnabled);
+        Assert.Equal("GMT,W,5,0#", settings.SystemView.TimeZone.GenerateManualTimeZoneCommand());
+        Assert.True(settings.SystemView.StaticPoint.IsEnabled && settings.DataAcqView.StaticPoint.IsEnabled);
+        Assert.Equal((true, 300u), (settings.SystemView.LowPower.IsEnabled, settings.SystemView.LowPower.WakeUpIntervalMin));
+        Assert.Equal((true, 300u), (settings.DataAcqView.LocationMode.LowPowerEnabled, settings.DataAcqView.LocationMode.LowPowerWakeupMin));
+        Assert.Equal(("cmnet", AdaptiveSwitchState.On), (settings.GprsView.APN.ApnName, settings.GprsView.APN.ApnAdaptive));
+        Assert.Equal(20u, settings.SmsView.DelayDefense.DelayTimeMin);
+        Assert.Equal((6.5, 3.0), (settings.AlarmView.DecelerationAlarm.Threshold, settings.AlarmView.AccelerationAlarm.Threshold));
+        Assert.Equal((30u, 60u), (settings.DataAcqView.GpsFrequency.AccOnIntervalSec, settings.DataAcqView.GpsFrequency.AccOffIntervalSec));
+        Assert.Equal(new[] { GnssSource.Gps, GnssSource.Galileo }, settings.DataAcqView.LocationMode.EnabledGnssSources);
+        Assert.Equal(20u, settings.DataAcqView.VibrationGps.DetectionTimeSec);
     }
 }
