@@ -390,7 +390,7 @@ namespace LanmeLia.Models
     /// <summary>
     /// Location mode configuration for GNSS and low power settings
     /// </summary>
-    public class LocationModeConfig : BaseConfig, IQueryableConfig
+    public class LocationModeConfig : BaseConfig, AppRootSettings.IMultiCommandConfig, IQueryableConfig
     {
         public string LocationModeControlTooltip { get; set; } = "Configure location mode settings including GNSS sources, static navigation, and low power mode";
         public string GnssSourceTooltip { get; set; } = "Select which GNSS sources to enable for location services";
@@ -568,9 +568,9 @@ namespace LanmeLia.Models
             LowPowerEnabled = swStatus == "1";
 
             var timeValues = BaseConfig.ExtractResponseValues(deviceResponse, "time", 1);
-            // Removes the "min" unit, so "300min" becomes "300". If "time" is missing, the value
-            // passed on is null.
-            string timeValue = timeValues.FirstOrDefault()?.Replace("min", "").Trim();
+            // Keeps what stands before the "min" unit, so "300min*hh" becomes "300". If "time" is
+            // missing, the value passed on is null.
+            string timeValue = timeValues.FirstOrDefault()?.Split("min")[0].Trim();
             // The return value is ignored, so a null or out-of-range value is still assigned
             // through the out parameter. Valid range is 30-720 minutes.
             BaseConfig.TryParseUInt(timeValue, out uint wakeupInterval, 30, 720);
