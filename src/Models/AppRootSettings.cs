@@ -13,7 +13,7 @@ namespace LanmeLia.Models
     /// <summary>
     /// 所有设置的根对象：各页面的设置和程序自身的记忆值，保存为 Config/settings.json
     /// </summary>
-    public partial class AppRootSettings : BaseConfig
+    public class AppRootSettings : BaseConfig
     {
         /// <summary>
         /// A config that needs more than one query to be read back.
