@@ -43,4 +43,22 @@ namespace LanmeLia.Models
             return new ObservableCollection<string>();
         }
     }
+
+    /// <summary>
+    /// Checks a radio button when the bound enum equals the ConverterParameter, and writes that
+    /// value back when the button is checked.
+    /// </summary>
+    public class EnumToBoolConverter : IValueConverter
+    {
+        public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
+        {
+            return Equals(value, parameter);
+        }
+
+        public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
+        {
+            // An unchecked button writes nothing; the checked one in its group sets the value.
+            return value is true ? parameter : Binding.DoNothing;
+        }
+    }
 }
