@@ -1593,8 +1593,8 @@ namespace LanmeLia
         }
 
         /// <summary>
-        /// Unlike UpdateDeviceStatus, this checks the Status text and writes to the labels
-        /// directly, outside the bindings.
+        /// Unlike UpdateDeviceStatus, this checks the Status text; it writes the properties the
+        /// labels are bound to, so the bindings stay in place.
         /// </summary>
         private void UpdateDeviceStatusPanel()
         {
@@ -1608,18 +1608,18 @@ namespace LanmeLia
             if (currentInfo != null && currentInfo.Status == "Connected")
             {
                 var deviceName = string.IsNullOrWhiteSpace(currentInfo.Description) ? "Unknown Device" : currentInfo.Description.Trim();
-                lblDeviceStatus.Text = "Device: Connected [" + deviceName + "]";
+                DisplayDeviceStatus = "Device: Connected [" + deviceName + "]";
                 // IMEI处理
-                lblImei.Text = L("mw.imei_value", currentInfo.Imei);
+                DisplayImei = L("mw.imei_value", currentInfo.Imei);
 
                 // 版本处理
-                lblVersion.Text = L("mw.version_value", currentInfo.Version);
+                DisplayVersion = L("mw.version_value", currentInfo.Version);
             }
             else
             {
-                lblDeviceStatus.Text = L("mw.device_not_connected");
-                lblImei.Text = L("mw.imei_none");
-                lblVersion.Text = L("mw.version_none");
+                DisplayDeviceStatus = L("mw.device_not_connected");
+                DisplayImei = L("mw.imei_none");
+                DisplayVersion = L("mw.version_none");
             }
         }
 

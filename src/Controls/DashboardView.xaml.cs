@@ -82,6 +82,8 @@ namespace LanmeLia.Controls
                     info.TimeZone = data.TimeZone;
                 });
 
+                // A port may not be free at once after Close, so the reopen waits a moment.
+                await Task.Delay(250);
                 SerialPortManager.OpenPort(info, info.BaudRate);
                 mainWindow?.SetSerialPortReaderByImei(info.Imei, SerialPortManager.CurrentSerialPortHelper, info.PortName);
                 mainWindow?.AppendLog($"Connected {info.PortName}: IMEI {info.Imei}, version {info.Version}");

@@ -294,9 +294,11 @@ namespace LanmeLia.Services
         public static bool CloseCurrentPort(bool isForce)
         {
             bool shouldBlock = false;
+            bool hadPort;
 
             lock (_lock)
             {
+                hadPort = _currentOpenPort != null;
                 // A blocked close changes nothing, so the caller must check the return value.
                 if (IsConfigLoading && !isForce)
                 {
@@ -378,9 +380,13 @@ namespace LanmeLia.Services
                 return false;
             }
 
-            // Raise events outside the lock so subscribers can query the manager safely
-            PortClosed?.Invoke(null, EventArgs.Empty);
-            DeviceConnectionStatusChanged?.Invoke(null, EventArgs.Empty);
+            // Raise events outside the lock so subscribers can query the manager safely; with no
+            // port open (as when OpenPort clears the way) nothing was closed and nothing is raised.
+            if (hadPort)
+            {
+                PortClosed?.Invoke(null, EventArgs.Empty);
+                DeviceConnectionStatusChanged?.Invoke(null, EventArgs.Empty);
+            }
 
             return true;
         }
