@@ -207,6 +207,8 @@ namespace LanmeLia
         /// </summary>
         public void ShowNotification(string message, Brush backgroundColor)
         {
+            // The message takes the banner over, so hiding the send progress leaves it shown.
+            _isSendProgressActive = false;
             NotificationText.Text = message;
             NotificationPanel.Background = backgroundColor;
             NotificationPanel.Visibility = Visibility.Visible;

@@ -399,6 +399,7 @@ namespace LanmeLia.Controls
                     var result = MessageBox.Show($"Current comPort is open, are you sure to close now?", "Warning", MessageBoxButton.YesNo);
                     if (result == MessageBoxResult.No)
                     {
+                        _mainWindow.IsBatchSettingInProgress = false;
                         return;
                     }
                     else

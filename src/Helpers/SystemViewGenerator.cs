@@ -146,7 +146,7 @@ namespace LanmeLia.Helpers
             if (!string.IsNullOrEmpty(styleConfig.Padding))
                 style.Setters.Add(new Setter(Control.PaddingProperty, ParseThickness(styleConfig.Padding)));
 
-            style.Setters.Add(new Setter(Control.FontSizeProperty, styleConfig.FontSize));
+            style.Setters.Add(new Setter(Control.FontSizeProperty, (double)styleConfig.FontSize));
             style.Setters.Add(new Setter(Control.ForegroundProperty,
                 new SolidColorBrush((Color)ColorConverter.ConvertFromString(styleConfig.Foreground))));
             style.Setters.Add(new Setter(Control.BorderThicknessProperty, new Thickness(styleConfig.BorderThickness)));
@@ -175,7 +175,7 @@ namespace LanmeLia.Helpers
             // Width is set only when positive, so 0 leaves the width to the button or its base
             // style.
             if (styleConfig.Width > 0)
-                style.Setters.Add(new Setter(FrameworkElement.WidthProperty, styleConfig.Width));
+                style.Setters.Add(new Setter(FrameworkElement.WidthProperty, (double)styleConfig.Width));
         }
 
         // 生成切换按钮组
