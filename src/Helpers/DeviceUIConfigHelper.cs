@@ -106,6 +106,7 @@ namespace LanmeLia.Helpers
                 case "GPRS Configuration":
                     ConfigureGprsConfiguration(groupBox, groupBoxConfig);
                     break;
+                case "Center Number & SMS Alarms":
                 case "Authorized Phone Numbers":
                     ConfigureAuthorizedPhoneNumbers(groupBox, groupBoxConfig);
                     break;
@@ -263,6 +264,14 @@ namespace LanmeLia.Helpers
 
         private static void ConfigureAuthorizedPhoneNumbers(GroupBox groupBox, GroupBoxConfig config)
         {
+            // A missing or zero MaxNumbers puts no limit, so every number row stays as it is.
+            if (config.MaxNumbers is not > 0)
+                return;
+
+            // Each named row holds one number's caption and input; the rows past the limit are
+            // collapsed.
+            for (var index = config.MaxNumbers.Value + 1; groupBox.FindName($"CenterNumber{index}Row") is UIElement row; index++)
+                row.Visibility = Visibility.Collapsed;
         }
 
         /// <summary>
