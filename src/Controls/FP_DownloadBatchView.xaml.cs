@@ -1,5 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Media;
 using LanmeLia.Helpers;
 
 namespace LanmeLia.Controls
@@ -24,11 +25,18 @@ namespace LanmeLia.Controls
 
         private void QueryUpgradeHistory()
         {
-            var history = SQLiteHelper.QueryUpgradeHistory(
-                StartDatePicker.SelectedDate ?? DateTime.Today,
-                EndDatePicker.SelectedDate ?? DateTime.Today,
-                ImeiFilterBox.Text.Trim());
-            UpgradeHistoryGrid.ItemsSource = history.DefaultView;
+            try
+            {
+                var history = SQLiteHelper.QueryUpgradeHistory(
+                    StartDatePicker.SelectedDate ?? DateTime.Today,
+                    EndDatePicker.SelectedDate ?? DateTime.Today,
+                    ImeiFilterBox.Text.Trim());
+                UpgradeHistoryGrid.ItemsSource = history.DefaultView;
+            }
+            catch (InvalidOperationException ex)
+            {
+                (Window.GetWindow(this) as MainWindow)?.ShowNotification(ex.Message, new SolidColorBrush(Color.FromRgb(220, 53, 69)));
+            }
         }
     }
 }

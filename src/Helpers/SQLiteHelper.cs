@@ -86,7 +86,7 @@ namespace LanmeLia.Helpers
         public static void InsertLog(string comPort, string command, string response, string status,string deviceID)
         {
             // CreateTime is set by SQLite's CURRENT_TIMESTAMP, which is UTC, not the local clock;
-            // date queries compare against this stored UTC value.
+            // date queries turn this stored UTC value into local time first.
             string sql = @"
                 INSERT INTO SerialCommandLog (ComPort, DeviceID, Command, Response, Status, CreateTime)
                 VALUES (@ComPort, @DeviceID, @Command, @Response, @Status, CURRENT_TIMESTAMP);";
@@ -151,7 +151,7 @@ namespace LanmeLia.Helpers
         }
 
         /// <summary>
-        /// Returns rows whose stored day matches the given date; any failure yields an empty table
+        /// Returns rows whose local day matches the given date; any failure yields an empty table
         /// instead of an exception.
         /// </summary>
         public static DataTable QueryHistoryLogsByDate(DateTime date)
@@ -164,12 +164,12 @@ namespace LanmeLia.Helpers
                     conn.Open();
                     using (var cmd = new SqliteCommand($@"
                         SELECT * FROM SerialCommandLog 
-                        WHERE DATE(CreateTime) = DATE(@QueryDate)
+                        WHERE DATE(CreateTime, 'localtime') = DATE(@QueryDate)
                         ORDER BY CreateTime DESC", conn))
                     {
                         // Only the date part is passed as "yyyy-MM-dd", so the time of the
                         // argument is ignored; e.g. 2024-03-05 23:10 matches every row stored on
-                        // 2024-03-05.
+                        // the local day 2024-03-05.
                         cmd.Parameters.AddWithValue("@QueryDate", date.ToString("yyyy-MM-dd"));
                         using (var reader = cmd.ExecuteReader())
                         {
@@ -318,9 +318,9 @@ namespace LanmeLia.Helpers
                
                 StringBuilder logBuilder = new StringBuilder();
                 logBuilder.AppendLine($"[{DateTime.Now:yyyy-MM-dd HH:mm:ss}] Failed to query upgrade history: {ex.Message}");
+                // A failure reaches the caller with that text, so it is not taken for no matching rows.
+                throw new InvalidOperationException(logBuilder.ToString().TrimEnd(), ex);
             }
-            // On failure the table is returned empty, so callers cannot tell an error from no
-            // matching rows.
             return dt;
         }
     }

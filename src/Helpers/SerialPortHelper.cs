@@ -158,6 +158,12 @@ namespace LanmeLia.Helpers
                         case "TIMEZONE":
                             deviceData = deviceData with { TimeZone = value };
                             break;
+                        case "VERSION":
+                            deviceData = deviceData with { Version = value };
+                            break;
+                        case "POWERLEVEL_OK":
+                            deviceData = deviceData with { PowerLevel = value };
+                            break;
                     }
                 }
 

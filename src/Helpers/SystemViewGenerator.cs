@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Windows;
 using System.Windows.Controls;
@@ -68,8 +69,8 @@ namespace LanmeLia.Helpers
                     // 遍历控件组配置
                     foreach (var controlGroup in groupConfig.ControlGroups)
                     {
-                        // 添加分组文本
-                        if (!string.IsNullOrEmpty(controlGroup.Text))
+                        // 添加分组文本; a number control shows its text as its own row label instead
+                        if (!string.IsNullOrEmpty(controlGroup.Text) && controlGroup.ControlType != "UIntegerUpDown")
                         {
                             TextBlock groupText = new TextBlock
                             {
@@ -289,13 +290,13 @@ namespace LanmeLia.Helpers
                 return new Thickness(0);
 
             string[] parts = thicknessStr.Split(',');
-            // double.Parse uses the current culture, so a decimal comma culture reads "1.5"
-            // differently.
+            // Parsed in the invariant culture, so "1.5" reads the same under a decimal comma
+            // culture.
             return new Thickness(
-                double.Parse(parts[0]),
-                double.Parse(parts[1]),
-                double.Parse(parts[2]),
-                double.Parse(parts[3])
+                double.Parse(parts[0], CultureInfo.InvariantCulture),
+                double.Parse(parts[1], CultureInfo.InvariantCulture),
+                double.Parse(parts[2], CultureInfo.InvariantCulture),
+                double.Parse(parts[3], CultureInfo.InvariantCulture)
             );
         }
     }

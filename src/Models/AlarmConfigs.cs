@@ -79,9 +79,9 @@ namespace LanmeLia.Models
             // padding fills the rest; in that case the model keeps its current values.
             if (values.Length < 3) return;
 
-            // This reply reads the switch as "1" for on, unlike the other alarms, which compare
-            // against "ON". Any other text, including "ON", turns the alarm off.
-            IsEnabled = values[0] == "1";
+            // The switch reads as on for "1" or for "ON" (any case), the form the command sends;
+            // any other text turns the alarm off.
+            IsEnabled = values[0] == "1" || string.Equals(values[0], "ON", StringComparison.OrdinalIgnoreCase);
             // Enum.TryParse accepts any integer, so IsDefined is also needed to reject numbers
             // with no named member; an unknown method leaves UploadMethod unchanged.
             if (Enum.TryParse<AlarmUploadMethod>(values[1], out var method) && Enum.IsDefined(typeof(AlarmUploadMethod), method))

@@ -19,8 +19,13 @@ namespace LanmeLia.Models
         /// <summary>
         /// Look up a localized text, keeping the fallback when no translation exists
         /// </summary>
+        private static readonly System.Collections.Concurrent.ConcurrentDictionary<string, string> EnglishDefaults = new();
+
         private static string LT(string key, string fallback)
         {
+            // The first fallback for a key is the English default from the constructor's pass;
+            // later passes fall back to it, not to the previous language's text.
+            fallback = EnglishDefaults.GetOrAdd(key, fallback);
             // GetString is taken to return the key itself when no translation is found, which is
             // why the key is compared below.
             string text = LocalizationService.Instance.GetString(key);
@@ -53,8 +58,8 @@ namespace LanmeLia.Models
         /// </summary>
         public void ApplyLocalization()
         {
-            // Each fallback is the current tooltip text. After one localization pass, a later pass
-            // falls back to the already translated text, not to the English default.
+            // Each fallback is the current tooltip text; LT keeps the English default the first
+            // pass gave, so a later pass falls back to English, not to the translated text.
             var gps = GpsFrequency;
             gps.GpsFrequencyControlTooltip = LT("tooltip.data.gps_frequency.control", gps.GpsFrequencyControlTooltip);
             gps.GpsFrequencyIntervalsTooltip = LT("tooltip.data.gps_frequency.intervals", gps.GpsFrequencyIntervalsTooltip);
@@ -538,9 +543,8 @@ namespace LanmeLia.Models
             // dropped.
             var enabledSources = new List<GnssSource>();
 
-            // GPS counts only when its token reads FIXED or NOFIX. A PARAM reply of the form
-            // "GPS:1" passes the check in ParseResponse but does not match this pattern.
-            if (System.Text.RegularExpressions.Regex.IsMatch(deviceResponse, @"GPS:(FIXED|NOFIX)", System.Text.RegularExpressions.RegexOptions.IgnoreCase))
+            // GPS counts when its token reads FIXED or NOFIX, or "1" in the PARAM form "GPS:1".
+            if (System.Text.RegularExpressions.Regex.IsMatch(deviceResponse, @"GPS:(FIXED|NOFIX|1)", System.Text.RegularExpressions.RegexOptions.IgnoreCase))
                 enabledSources.Add(GnssSource.Gps);
             // Any mention of BeiDou or BDS anywhere in the reply counts as enabled, whatever fix
             // state follows it.
@@ -723,12 +727,12 @@ namespace LanmeLia.Models
         {
             if (string.IsNullOrEmpty(deviceResponse)) return;
 
-            // Detect response type and parse accordingly
-            if (deviceResponse.Contains("SENDS:", StringComparison.OrdinalIgnoreCase))
+            // Detect response type and parse accordingly; both the "SENDS:3" and "SENDS,3" forms
+            if (deviceResponse.Contains("SENDS:", StringComparison.OrdinalIgnoreCase) || deviceResponse.Contains("SENDS,", StringComparison.OrdinalIgnoreCase))
             {
                 ParseSendsResponse(deviceResponse);
             }
-            else if (deviceResponse.Contains("SENSORSET:", StringComparison.OrdinalIgnoreCase))
+            else if (deviceResponse.Contains("SENSORSET:", StringComparison.OrdinalIgnoreCase) || deviceResponse.Contains("SENSORSET,", StringComparison.OrdinalIgnoreCase))
             {
                 ParseSensorSetResponse(deviceResponse);
             }

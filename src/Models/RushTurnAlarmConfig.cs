@@ -100,7 +100,7 @@ namespace LanmeLia.Models
 
             if (values.Length < 5) return;
 
-            IsEnabled = values[0] == "1";
+            IsEnabled = values[0] == "1" || string.Equals(values[0], "ON", StringComparison.OrdinalIgnoreCase);
             
             if (Enum.TryParse<AlarmUploadMethod>(values[1], out AlarmUploadMethod uploadMethod) && 
                 Enum.IsDefined(typeof(AlarmUploadMethod), uploadMethod))

@@ -21,8 +21,12 @@ namespace LanmeLia.Models
         private RelayConfig _relay;
 
         // Localization helper
+        private static readonly System.Collections.Concurrent.ConcurrentDictionary<string, string> EnglishDefaults = new();
+
         public static string LT(string key, string fallback)
         {
+            // The English default of the first pass stays the fallback after a language change.
+            fallback = EnglishDefaults.GetOrAdd(key, fallback);
             var text = LocalizationService.Instance.GetString(key);
             return string.Equals(text, key, StringComparison.OrdinalIgnoreCase) ? fallback : text;
         }
@@ -262,10 +266,10 @@ namespace LanmeLia.Models
             try
             {
                 // 假设格式为 "MILEAGE:ON,10,0000#"
-                var status = deviceResponse.Split(new[] { "MILEAGE:" }, StringSplitOptions.None)[1].TrimEnd(';', '\r', '\n').Split(',')[0];
+                var status = deviceResponse.Split(new[] { "MILEAGE:" }, StringSplitOptions.None)[1].TrimEnd(';', '\r', '\n', '#').Split(',')[0];
 
-                // Anything other than "ON", in any case, turns the feature off, including an "ON#"
-                // token where the "#" was not trimmed.
+                // Anything other than "ON", in any case, turns the feature off; a closing "#" is
+                // trimmed, so "ON#" reads as on.
                 IsEnabled = status.Equals("ON", StringComparison.OrdinalIgnoreCase);
             }
             catch (Exception)

@@ -188,16 +188,19 @@ namespace LanmeLia.Services
         /// </summary>
         public static SerialPort OpenPort(SerialPortInfo portInfo, int baudRate = 115200, PortOpenSource openSource = PortOpenSource.Dashboard)
         {
-            // Close current port if one is open
-            CloseCurrentPort();
+            // Close current port if one is open; a close blocked by config loading keeps that
+            // port, so nothing is opened in its place.
+            if (!CloseCurrentPort())
+                throw new InvalidOperationException($"Failed to open port {portInfo.PortName}: config loading is in progress");
 
             SerialPort openedPort;
+            SerialPort? port = null;
             lock (_lock)
             {
                 try
                 {
                     // Create new port
-                    var port = new SerialPort(portInfo.PortName, baudRate, Parity.None, 8, StopBits.One)
+                    port = new SerialPort(portInfo.PortName, baudRate, Parity.None, 8, StopBits.One)
                     {
                         ReadTimeout = 1000,
                         WriteTimeout = 1000
@@ -227,7 +230,8 @@ namespace LanmeLia.Services
                 catch (Exception ex)
                 {
                     // Any open failure, such as a busy or missing port, is wrapped with the port
-                    // name.
+                    // name, and a port object that failed to open is disposed.
+                    if (port != _currentOpenPort) port?.Dispose();
                     throw new InvalidOperationException($"Failed to open port {portInfo.PortName}", ex);
                 }
             }

@@ -25,7 +25,7 @@ namespace LanmeLia.Tests
             {
                 // Try parent directory (for development)
                 configPath = Path.Combine(
-                    Directory.GetParent(AppDomain.CurrentDomain.BaseDirectory)?.FullName ?? AppDomain.CurrentDomain.BaseDirectory,
+                    Directory.GetParent(AppDomain.CurrentDomain.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar))?.FullName ?? AppDomain.CurrentDomain.BaseDirectory,
                     "DeviceUIConfig.json"
                 );
             }

@@ -32,11 +32,13 @@ public class AlarmConfigTests
         { new NormalizedSpeedAlarmConfig(), "NSPEEDALM#", "NSPEEDALM:OFF,600,9", "NSPEEDALM,OFF,30,120,0#" },
         { new CollisionAlarmConfig(), "COLLIDEALM#", "COLLIDEALM:1,2,2000", "COLLIDEALM,ON,2,1024#" },
         { new CollisionAlarmConfig(), "COLLIDEALM#", "COLLIDEALM:1,7", "COLLIDEALM,ON,0,10#" },  // missing threshold -> min
+        { new CollisionAlarmConfig(), "COLLIDEALM#", "COLLIDEALM:ON,1,720", "COLLIDEALM,ON,1,720#" },  // ON as the command sends it
         { new EngineIdleAlarmConfig(), "IDLEALM#", "IDLEALM:ON,30,3", "IDLEALM,ON,60,3#" },
         { new EngineOnOffAlarmConfig(), "VEHALM#", "VEHALM:ON,13000,12000,400,10,2", "VEHALM,ON,13000,12000,400,10,2#" },
         { new EngineOnOffAlarmConfig(), "VEHALM#", "VEHALM:OFF,x", "VEHALM,OFF,13400,12500,500,5,0#" }, // bad numbers kept
         { new RushTurnAlarmConfig(), "RASHTURNALM#", "RASHTURNALM:1,1,200,5,40", "RASHTURNALM,ON,1,180,10,30#" },
         { new RushTurnAlarmConfig(), "RASHTURNALM#", "RASHTURNALM:0,5,x,y,z", "RASHTURNALM,OFF,0,20,50,3#" },
+        { new RushTurnAlarmConfig(), "RASHTURNALM#", "RASHTURNALM:ON,1,90,60,5", "RASHTURNALM,ON,1,90,60,5#" },
     };
 
     [Theory]

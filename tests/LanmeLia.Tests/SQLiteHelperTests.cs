@@ -34,13 +34,13 @@ public class SQLiteHelperTests : IDisposable
         SQLiteHelper.InsertLog("COM3", "VERSION#", "VERSION:GS915_V1", "Success", "860000000000001");
         SQLiteHelper.InsertLog("COM4", "RESET#", null!, "Timeout", "860000000000002");
 
-        // CreateTime is stored in UTC.
-        var rows = SQLiteHelper.QueryHistoryLogsByDate(DateTime.UtcNow).Rows.Cast<DataRow>().ToList();
+        // CreateTime is stored in UTC and queried by the local day.
+        var rows = SQLiteHelper.QueryHistoryLogsByDate(DateTime.Now).Rows.Cast<DataRow>().ToList();
         Assert.Equal(2, rows.Count);
         var reset = rows.Single(r => (string)r["Command"] == "RESET#");
         Assert.Equal(("COM4", "Timeout", "860000000000002"), ((string)reset["ComPort"], (string)reset["Status"], (string)reset["DeviceID"]));
         Assert.Equal(DBNull.Value, reset["Response"]);
-        Assert.Equal(0, SQLiteHelper.QueryHistoryLogsByDate(DateTime.UtcNow.AddDays(-1)).Rows.Count);
+        Assert.Equal(0, SQLiteHelper.QueryHistoryLogsByDate(DateTime.Now.AddDays(-1)).Rows.Count);
     }
 
     [Fact]

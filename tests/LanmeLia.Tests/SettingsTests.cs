@@ -160,6 +160,7 @@ public class SettingsTests
         read.CornerTransmission.ParseResponse("ANGLEREP:ON,30,5;");
         read.Heartbeat.ParseResponse("HBT:60,600");
         read.VibrationGps.ParseResponse("SENSORSET:20,4,5,2");
+        read.VibrationGps.ParseResponse("SENDS,5");   // the comma form
         read.LocationMode.ParseResponse("$PARAM,SIM:1,GPS:FIXED,BeiDou (NOFIX)*hh;");
         read.LocationMode.ParseResponse("$sw:1,fmt:sst,time:300min*hh;");
         read.StaticPoint.ParseResponse("STATICPOINT:ON");
@@ -167,6 +168,7 @@ public class SettingsTests
         Assert.Equal((30u, 5u), (read.CornerTransmission.AngleThreshold, read.CornerTransmission.DetectionTimeSec));
         Assert.Equal((60u, 600u), (read.Heartbeat.AccOnIntervalSec, read.Heartbeat.AccOffIntervalSec));
         Assert.Equal("SENSORSET,20,4,5,2#", read.VibrationGps.GenerateSensorSetCommand());
+        Assert.Equal(5u, read.VibrationGps.WakeupTimeMin);
         Assert.Equal(new[] { GnssSource.Gps, GnssSource.BeiDou }, read.LocationMode.EnabledGnssSources);
         Assert.Equal((true, 300u), (read.LocationMode.LowPowerEnabled, read.LocationMode.LowPowerWakeupMin));
         Assert.True(read.StaticPoint.IsEnabled);
