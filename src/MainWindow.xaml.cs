@@ -2272,8 +2272,9 @@ namespace LanmeLia
         }
 
         /// <summary>
-        /// A log column wider than 390 is set to the window width minus the 180 navigation column
-        /// and the 5 splitter. That width is then saved.
+        /// A log column wider than 390 is capped at the window width minus the 180 navigation
+        /// column, the 5 splitter and the content column's MinWidth of 200, never below 390. That
+        /// width is then saved.
         /// </summary>
         private void MainWindow_SizeChanged(object sender, SizeChangedEventArgs e)
         {
@@ -2284,9 +2285,9 @@ namespace LanmeLia
                 double newWindowWidth = this.Width;
 
                 // 设置最小宽度限制
-                if (LogPanelColumn.Width.Value > 390)
+                double newMaxWidth = Math.Max(390, newWindowWidth - 180 - 5 - 200); // 5是分割条宽度
+                if (LogPanelColumn.Width.Value > newMaxWidth)
                 {
-                    double newMaxWidth = newWindowWidth - 180 - 5; // 5是分割条宽度
                     LogPanelColumn.Width = new GridLength(newMaxWidth, GridUnitType.Pixel);
                     lastLogWidth = newMaxWidth;
                 }
@@ -3568,7 +3569,7 @@ namespace LanmeLia
         private void SystemAutoMenuItem_Click(object sender, RoutedEventArgs e)
         {
             var systemAutoView = Helpers.SystemViewGenerator.GenerateSystemAutoView(
-                    "D:\\LanmeLia\\Config\\SystemViewConfig.json");
+                    System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Config", "SystemViewConfig.json"));
             SetMainContent(systemAutoView);
         }
 

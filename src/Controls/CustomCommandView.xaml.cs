@@ -27,8 +27,14 @@ namespace LanmeLia.Controls
             };
 
             // Stopping on unload prevents a late tick from touching a window this view no longer
-            // belongs to.
-            Unloaded += (sender, e) => _notificationTimer.Stop();
+            // belongs to; a notification still counting down is handed to the main window's own
+            // timer, so it does not stay up.
+            Unloaded += (sender, e) =>
+            {
+                if (_notificationTimer.IsEnabled && Application.Current?.MainWindow is MainWindow mainWindow)
+                    mainWindow.ShowNotification(mainWindow.NotificationText.Text, mainWindow.NotificationPanel.Background);
+                _notificationTimer.Stop();
+            };
         }
 
         private void BtnConfirm_Click(object sender, RoutedEventArgs e)

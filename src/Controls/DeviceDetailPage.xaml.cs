@@ -195,7 +195,7 @@ namespace LanmeLia.Controls
 
                 // The reply is passed straight into the log and the notification without being
                 // parsed.
-                var response = serialPortHelper.SendAndGetResponse(globalPort, command);
+                var response = await Task.Run(() => serialPortHelper.SendAndGetResponse(globalPort, command));
 
                 var fullMsg = $"{successMsg} | Port: {PortInfo.PortName} | Response: {response}";
                 mainWindow.AppendLog(fullMsg);
@@ -418,45 +418,45 @@ namespace LanmeLia.Controls
             var paramInfo = ParseParamResponse(paramResponse);
             ParamInfo = paramInfo;
 
-            // Only non-blank parsed values are copied onto the shared port info, so a failed query
-            // never clears what the dashboard already shows. A field that was never reported stays
-            // "Unknown" and is still copied.
-            if (!string.IsNullOrWhiteSpace(paramInfo.Imei))
+            // Only reported values are copied onto the shared port info, so a failed query never
+            // clears what the dashboard already shows; a blank or "Unknown" field is not copied.
+            static bool Reported(string value) => !string.IsNullOrWhiteSpace(value) && value != "Unknown";
+            if (Reported(paramInfo.Imei))
             {
                 PortInfo.Imei = paramInfo.Imei;
             }
 
-            if (!string.IsNullOrWhiteSpace(paramInfo.Imsi))
+            if (Reported(paramInfo.Imsi))
             {
                 PortInfo.Imsi = paramInfo.Imsi;
             }
 
-            if (!string.IsNullOrWhiteSpace(paramInfo.Timer))
+            if (Reported(paramInfo.Timer))
             {
                 PortInfo.Timer = paramInfo.Timer;
             }
 
-            if (!string.IsNullOrWhiteSpace(paramInfo.Sends))
+            if (Reported(paramInfo.Sends))
             {
                 PortInfo.Sends = paramInfo.Sends;
             }
 
-            if (!string.IsNullOrWhiteSpace(paramInfo.Hbt))
+            if (Reported(paramInfo.Hbt))
             {
                 PortInfo.Hbt = paramInfo.Hbt;
             }
 
-            if (!string.IsNullOrWhiteSpace(paramInfo.SensorSet))
+            if (Reported(paramInfo.SensorSet))
             {
                 PortInfo.SensorSet = paramInfo.SensorSet;
             }
 
-            if (!string.IsNullOrWhiteSpace(paramInfo.DefenseTime))
+            if (Reported(paramInfo.DefenseTime))
             {
                 PortInfo.DefenseTime = paramInfo.DefenseTime;
             }
 
-            if (!string.IsNullOrWhiteSpace(paramInfo.TimeZone))
+            if (Reported(paramInfo.TimeZone))
             {
                 PortInfo.TimeZone = paramInfo.TimeZone;
             }

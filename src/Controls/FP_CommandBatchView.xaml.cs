@@ -54,7 +54,7 @@ namespace LanmeLia.Controls
         private ObservableCollection<HistoryLogModel> _historyLogCollection = new ObservableCollection<HistoryLogModel>();
         private System.Timers.Timer? _scanTimer;
         private System.Timers.Timer? _statusTimer = null;
-        private Dictionary<string, string> _comPortDeviceIdMap = new Dictionary<string, string>();
+        private ConcurrentDictionary<string, string> _comPortDeviceIdMap = new ConcurrentDictionary<string, string>();
         private System.Timers.Timer? _waitingAnimationTimer;
         private int _dotCount = 1;
         private string _waitingTextTemplate = "Processing";
@@ -83,6 +83,8 @@ namespace LanmeLia.Controls
 
             this.Loaded += (s, e) =>
             {
+                // Unloading disposes the timers, so a view loaded again creates them anew.
+                if (_statusTimer == null) InitTimers();
                 // The command text is regenerated on every Loaded event, which replaces anything
                 // typed into the box earlier.
                 var list = GenerateBatchCommands();
@@ -174,6 +176,10 @@ namespace LanmeLia.Controls
 
             AddIf(cmdList, IsGroupEnabled("SystemView", "Static Point Control") && IsCommandAvailable("SystemView", "StaticPointSet"),
                 sysSetting.StaticPoint.GenerateStaticPointCommand);
+
+            // 定位页的低功耗设置同步到系统页的低功耗设置, before the low-power command is built from them
+            var daView = root.DataAcqView;
+            systemView_Sync_To_LowPower();
 
             AddIf(cmdList, IsGroupEnabled("SystemView", "Low Power Mode") && IsCommandAvailable("SystemView", "LowPowerSet"),
                 sysSetting.LowPower.GenerateLowPowerCommand);
@@ -283,17 +289,12 @@ namespace LanmeLia.Controls
             // ==========================================================
             // Page 5: Data Acquisition (Corresponds to DataAcquisitionView.xaml)
             // ==========================================================
-            var daView = root.DataAcqView;
-
             AddIf(cmdList, IsGroupEnabled("DataAcquisitionView", "Positioning Frequency Configuration"), daView.GpsFrequency.GenerateCommand);
             AddIf(cmdList, IsGroupEnabled("DataAcquisitionView", "Corner Supplementary Transmission"), daView.CornerTransmission.GenerateCommand);
             AddIf(cmdList, IsGroupEnabled("DataAcquisitionView", "Heartbeat Frequency Configuration"), daView.Heartbeat.GenerateCommand);
 
             AddIf(cmdList, IsGroupEnabled("DataAcquisitionView", "Vibration-Triggered Location"), daView.VibrationGps.GenerateSendsCommand);
             AddIf(cmdList, IsGroupEnabled("DataAcquisitionView", "Vibration Sensitivity"), daView.VibrationGps.GenerateSensorSetCommand);
-
-            // 定位页的低功耗设置同步到系统页的低功耗设置
-            systemView_Sync_To_LowPower();
 
             void systemView_Sync_To_LowPower()
             {
@@ -425,12 +426,12 @@ namespace LanmeLia.Controls
                 // 异步执行扫描任务
                 Task.Run(async () =>
                 {
-                    await SingleScanAllComPortsAsync(); // 已包含所有（含重试）逻辑
+                    bool scanned = await SingleScanAllComPortsAsync(); // 已包含所有（含重试）逻辑
                     this.Dispatcher.Invoke(() =>
                     {
                         // This runs after every port has finished or failed, so "completed" does
-                        // not mean every device succeeded.
-                        ShowStatus("Success", "Scan completed. Your device will restart.");
+                        // not mean every device succeeded; a failed scan keeps its error shown.
+                        if (scanned) ShowStatus("Success", "Scan completed. Your device will restart.");
                         _isScanning = false;
                         _mainWindow.IsBatchSettingInProgress = false;
                         StartScanButtonText = "Start Scan";
@@ -443,7 +444,7 @@ namespace LanmeLia.Controls
         }
 
         // Single full scan (only executed once)
-        private async Task SingleScanAllComPortsAsync()
+        private async Task<bool> SingleScanAllComPortsAsync()
         {
             try
             { 
@@ -513,6 +514,7 @@ namespace LanmeLia.Controls
                 {
                     ShowStatus("Success", $"Scan completed. Found {_comPortDescriptionCache.Count} REPL ports.");
                 });
+                return true;
             }
             catch (Exception ex)
             {
@@ -523,6 +525,7 @@ namespace LanmeLia.Controls
                     _mainWindow.IsBatchSettingInProgress = false;
                     uiButton1.IsEnabled = true;
                 });
+                return false;
             }
         }
 
@@ -665,11 +668,11 @@ namespace LanmeLia.Controls
         // Send batch of commands (synchronous, direct sending without IMEI verification, overwrite old data)
         private async Task SendCommandsAsync(string port)
         {
-            // A port whose IMEI is still at a placeholder value gets no commands and is marked
-            // "Load Imei Failed".
+            // A port whose IMEI is still at a placeholder value, or whose retrieval failed, gets no
+            // commands and is marked "Load Imei Failed".
             if (_comPortDeviceIdMap.ContainsKey(port))
             {
-                if (_comPortDeviceIdMap[port] == "Loading..." || _comPortDeviceIdMap[port] == "Retrieving...")
+                if (_comPortDeviceIdMap[port] == "Loading..." || _comPortDeviceIdMap[port] == "Retrieving..." || _comPortDeviceIdMap[port].StartsWith("Failed: "))
                 {
                     UpdateComPortItem(port, null, 0, "Load Imei Failed");
                     return;
