@@ -21,7 +21,9 @@ namespace LanmeLia.Helpers
         private static void OnBindingChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
         {
             var behavior = (PasswordBoxBindingBehavior)d;
-            if (behavior.AssociatedObject != null)
+            // A value that came from the box itself is not set back, since setting Password moves
+            // the caret to the start while the user types.
+            if (behavior.AssociatedObject != null && behavior.AssociatedObject.Password != (e.NewValue?.ToString() ?? ""))
             {
                 // Setting Password raises PasswordChanged, which writes the same value back to
                 // Binding; the value does not change, so this stops after one round.

@@ -284,8 +284,8 @@ namespace LanmeLia.Models
         /// </summary>
         public void ParseResponse(string deviceResponse)
         {
-            // No ";" is appended here, unlike the TIMER and HBT parsers.
-            var values = BaseConfig.ExtractResponseValues(deviceResponse, "ANGLEREP", 4);
+            // A ";" is appended, as in the TIMER and HBT parsers, so a reply without one still matches.
+            var values = BaseConfig.ExtractResponseValues(deviceResponse + ";", "ANGLEREP", 4);
             // An empty or unrecognised reply leaves every field unchanged.
             if (values.Length == 0) return;
 

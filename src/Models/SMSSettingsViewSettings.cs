@@ -285,7 +285,7 @@ namespace LanmeLia.Models
         /// </summary>
         public void ParseResponse(string deviceResponse)
         {
-            var values = ExtractResponseValues(deviceResponse, "SOS number", 3);
+            var values = ExtractResponseValues(deviceResponse + ";", "SOS number", 3);
             if (values.Length == 0)
                 return;
             Number1 = string.IsNullOrWhiteSpace(values[0]) ? string.Empty : values[0];

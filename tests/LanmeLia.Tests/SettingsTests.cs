@@ -252,6 +252,7 @@ public class SettingsTests
             ["TIMER#"] = "TIMER:30,60",
             ["PARAM#"] = "$PARAM,SIM:1,GSM:0,GPS:FIXED,Galileo (FIXED)*hh;",
             ["SENSORSET#"] = "SENSORSET:20,4,5,2",
+            ["ANGLEREP#"] = "ANGLEREP:ON,30,5",
         });
         using var port = device.OpenPort();
         var helper = new SerialPortHelper("GS915_V1.0");
@@ -291,5 +292,6 @@ public class SettingsTests
         Assert.Equal((30u, 60u), (settings.DataAcqView.GpsFrequency.AccOnIntervalSec, settings.DataAcqView.GpsFrequency.AccOffIntervalSec));
         Assert.Equal(new[] { GnssSource.Gps, GnssSource.Galileo }, settings.DataAcqView.LocationMode.EnabledGnssSources);
         Assert.Equal(20u, settings.DataAcqView.VibrationGps.DetectionTimeSec);
+        Assert.Equal((30u, 5u), (settings.DataAcqView.CornerTransmission.AngleThreshold, settings.DataAcqView.CornerTransmission.DetectionTimeSec));
     }
 }
