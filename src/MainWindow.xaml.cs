@@ -2767,6 +2767,11 @@ namespace LanmeLia
                 ShowNotification(L("mw.wait_config_loading"), new SolidColorBrush(Color.FromRgb(255, 193, 7)));
                 return;
             }
+            if (IsBatchSettingInProgress)
+            {
+                System.Windows.MessageBox.Show(L("mw.batch_in_progress"), L("mw.warning_title"), MessageBoxButton.OK, MessageBoxImage.Warning);
+                return;
+            }
             ResetNavButtons();
             if (sender is Button button)
             {

@@ -8,6 +8,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Threading.Tasks;
 using System.Windows.Input;
+using System.Windows.Media;
 using LanmeLia.Helpers;
 using LanmeLia.Models;
 using LanmeLia.Services;
@@ -165,6 +166,9 @@ namespace LanmeLia.Controls
                 return;
             }
 
+            // The page is disabled while the command runs off the UI thread, so clicks can't queue
+            // overlapping exchanges on the port.
+            IsEnabled = false;
             try
             {
                 var globalPort = SerialPortManager.CurrentOpenPort;
@@ -205,12 +209,16 @@ namespace LanmeLia.Controls
             {
                 ShowError("Command failed: " + ex.Message, mainWindow);
             }
+            finally
+            {
+                IsEnabled = true;
+            }
         }
 
         private void ShowError(string message, MainWindow mainWindow)
         {
             mainWindow.AppendLog("Error: " + message);
-            mainWindow.ShowNotification(message);
+            mainWindow.ShowNotification(message, new SolidColorBrush(Color.FromRgb(220, 53, 69)));
         }
 
         /// <summary>

@@ -691,6 +691,8 @@ namespace LanmeLia.Controls
             string[] commands = this.Dispatcher.Invoke(() => uiTextBox1.Text).Split(new char[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries);
             if (commands.Length == 0)
             {
+                // The port left open for sending is closed, so the next scan can open it again.
+                if (_comPortResources.TryGetValue(port, out var idleRes) && idleRes.IsOpen) { idleRes.Serial.Close(); idleRes.IsOpen = false; }
                 UpdateComPortItem(port, null, 0, "No commands to send");
                 return;
             }
@@ -748,8 +750,9 @@ namespace LanmeLia.Controls
                             _mainWindow.TryGetSerialPortReader(imei, port, out var helper);
                             rawResponse = helper.SendAndGetResponse(comRes.Serial, cmd) ?? string.Empty;
 
-                            // Update Status
-                            cmdStatus = rawResponse.Contains("Timeout", StringComparison.OrdinalIgnoreCase)
+                            // Update Status; no reply (a read timeout) or an error reply is a failure
+                            cmdStatus = rawResponse.Length == 0 || rawResponse.Contains("Timeout", StringComparison.OrdinalIgnoreCase)
+                                || rawResponse.Contains("ERROR", StringComparison.OrdinalIgnoreCase) || rawResponse.StartsWith("UNKNOWN CMD", StringComparison.OrdinalIgnoreCase)
                                 ? "Failed"
                                 : "Success";
                         }
