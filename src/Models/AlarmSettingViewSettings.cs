@@ -1,4 +1,3 @@
-using LanmeLia.Localization;
 
 namespace LanmeLia.Models
 {
@@ -7,15 +6,7 @@ namespace LanmeLia.Models
     /// </summary>
     public class AlarmSettingViewSettings
     {
-        private static readonly System.Collections.Concurrent.ConcurrentDictionary<string, string> EnglishDefaults = new();
-
-        static string LT(string key, string fallback)
-        {
-            // The English default of the first pass stays the fallback after a language change.
-            fallback = EnglishDefaults.GetOrAdd(key, fallback);
-            var r = LocalizationService.Instance.GetString(key);
-            return string.Equals(r, key, System.StringComparison.OrdinalIgnoreCase) ? fallback : r;
-        }
+        static string LT(string key, string fallback) => SystemViewSettings.LT(key, fallback);
         /// <summary>
         /// Vibration alarm configuration
         /// </summary>

@@ -5,7 +5,6 @@ using System.Runtime.CompilerServices;
 using System.Windows;
 using System.Windows.Data;
 using LanmeLia.Models;
-using LanmeLia.Localization;
 
 namespace LanmeLia.Models
 {
@@ -19,23 +18,7 @@ namespace LanmeLia.Models
         /// <summary>
         /// Look up a localized text, keeping the fallback when no translation exists
         /// </summary>
-        private static readonly System.Collections.Concurrent.ConcurrentDictionary<string, string> EnglishDefaults = new();
-
-        private static string LT(string key, string fallback)
-        {
-            // The first fallback for a key is the English default from the constructor's pass;
-            // later passes fall back to it, not to the previous language's text.
-            fallback = EnglishDefaults.GetOrAdd(key, fallback);
-            // GetString is taken to return the key itself when no translation is found, which is
-            // why the key is compared below.
-            string text = LocalizationService.Instance.GetString(key);
-            // If the lookup only echoes the key, the English default is kept so the key text never
-            // shows as a tooltip.
-            if (string.Equals(text, key, StringComparison.OrdinalIgnoreCase))
-                return fallback;
-
-            return text;
-        }
+        private static string LT(string key, string fallback) => SystemViewSettings.LT(key, fallback);
 
         public GpsFrequencyConfig GpsFrequency { get; set; } = new GpsFrequencyConfig();
         public CornerTransmissionConfig CornerTransmission { get; set; } = new CornerTransmissionConfig();

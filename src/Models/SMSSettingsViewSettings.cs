@@ -4,7 +4,6 @@ using System.Linq;
 using System.Reflection;
 using System.Text;
 using System.Text.RegularExpressions;
-using LanmeLia.Localization;
 
 namespace LanmeLia.Models
 {
@@ -25,15 +24,7 @@ namespace LanmeLia.Models
         /// Returns the localized text for key, or fallback when the service hands back the key
         /// itself, which is taken to mean no translation exists. The comparison ignores case.
         /// </summary>
-        private static readonly System.Collections.Concurrent.ConcurrentDictionary<string, string> EnglishDefaults = new();
-
-        private static string LT(string key, string fallback)
-        {
-            // The English default of the first pass stays the fallback after a language change.
-            fallback = EnglishDefaults.GetOrAdd(key, fallback);
-            var text = LocalizationService.Instance.GetString(key);
-            return string.Equals(text, key, StringComparison.OrdinalIgnoreCase) ? fallback : text;
-        }
+        private static string LT(string key, string fallback) => SystemViewSettings.LT(key, fallback);
 
         // Localized tooltips
         public string SmsMainTooltip { get; set; } = "Configure SMS settings including SOS numbers, center numbers, general SMS options and delay defense settings";

@@ -25,7 +25,9 @@ namespace LanmeLia.Models
 
         public static string LT(string key, string fallback)
         {
-            // The English default of the first pass stays the fallback after a language change.
+            // The first fallback for a key is the English default from the constructor's pass; a
+            // later pass falls back to it, not to the previous language's text. A lookup that only
+            // echoes the key counts as no translation.
             fallback = EnglishDefaults.GetOrAdd(key, fallback);
             var text = LocalizationService.Instance.GetString(key);
             return string.Equals(text, key, StringComparison.OrdinalIgnoreCase) ? fallback : text;
