@@ -3696,12 +3696,12 @@ namespace LanmeLia
             }
 
             var cmdToSend = command;
-            if (!cmdToSend.EndsWith("\r\n", StringComparison.Ordinal))
+            if (!cmdToSend.EndsWith(Helpers.AppConstants.SERIAL_PORT_DEFAULT_NEW_LINE, StringComparison.Ordinal))
             {
-                cmdToSend += "\r\n";
+                cmdToSend += Helpers.AppConstants.SERIAL_PORT_DEFAULT_NEW_LINE;
             }
 
-            var timeoutMs = serialPort.ReadTimeout > 0 ? serialPort.ReadTimeout : 1000;
+            var timeoutMs = serialPort.ReadTimeout > 0 ? serialPort.ReadTimeout : Helpers.AppConstants.SERIAL_PORT_READ_TIMEOUT_MS;
             // Unread input is discarded first, so earlier output is not taken as this reply.
             serialPort.ReadExisting();
             serialPort.Write(cmdToSend);

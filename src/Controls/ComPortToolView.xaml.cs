@@ -6,6 +6,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
+using LanmeLia.Helpers;
 using LanmeLia.Models;
 using LanmeLia.Services;
 
@@ -140,11 +141,11 @@ namespace LanmeLia.Controls
                 {
                     PortName = row.PortName,
                     Description = row.DeviceName,
-                    BaudRate = 115200,
+                    BaudRate = AppConstants.SERIAL_PORT_DEFAULT_BAUD_RATE,
                     Status = "Disconnected",
                     Imei = "Unknown",
                     Version = "Unknown"
-                }, 115200, PortOpenSource.ComTool);
+                }, AppConstants.SERIAL_PORT_DEFAULT_BAUD_RATE, PortOpenSource.ComTool);
 
                 UpdateOpenStates();
                 ClearGridSelection();

@@ -34,7 +34,7 @@ namespace LanmeLia.Controls
             {
                 Ports.Add(SerialPortManager.IsPortOpen(port.Key)
                     ? SerialPortManager.CurrentPortInfo
-                    : new SerialPortInfo { PortName = port.Key, Description = port.Value, BaudRate = 115200, Status = "Disconnected" });
+                    : new SerialPortInfo { PortName = port.Key, Description = port.Value, BaudRate = AppConstants.SERIAL_PORT_DEFAULT_BAUD_RATE, Status = "Disconnected" });
             }
         }
 
@@ -62,7 +62,7 @@ namespace LanmeLia.Controls
                 // also learns the port's read profile), so the port opens with its device known.
                 await Task.Run(() =>
                 {
-                    using var tempPort = new SerialPort(info.PortName, info.BaudRate, Parity.None, 8, StopBits.One) { ReadTimeout = 1000, WriteTimeout = 1000 };
+                    using var tempPort = new SerialPort(info.PortName, info.BaudRate, AppConstants.SERIAL_PORT_DEFAULT_PARITY, AppConstants.SERIAL_PORT_DEFAULT_DATA_BITS, AppConstants.SERIAL_PORT_DEFAULT_STOP_BITS) { ReadTimeout = AppConstants.SERIAL_PORT_READ_TIMEOUT_MS, WriteTimeout = AppConstants.SERIAL_PORT_WRITE_TIMEOUT_MS };
                     tempPort.Open();
                     var response = SerialPortHelper.TrySendAndGetVersionResponseByPortDesc(tempPort, info.Description);
                     var match = Regex.Match(response ?? string.Empty, "VERSION:(.+?)(?=\\r\\n|$)", RegexOptions.IgnoreCase);

@@ -1115,11 +1115,11 @@ namespace LanmeLia.Controls
             {
                 Serial = new SerialPort
                 {
-                    BaudRate = 115200,
-                    DataBits = 8,
-                    Parity = Parity.None,
-                    StopBits = StopBits.One,
-                    ReadTimeout = 1000 // read timeout（prevent lock that is hard to shut down）
+                    BaudRate = AppConstants.SERIAL_PORT_DEFAULT_BAUD_RATE,
+                    DataBits = AppConstants.SERIAL_PORT_DEFAULT_DATA_BITS,
+                    Parity = AppConstants.SERIAL_PORT_DEFAULT_PARITY,
+                    StopBits = AppConstants.SERIAL_PORT_DEFAULT_STOP_BITS,
+                    ReadTimeout = AppConstants.SERIAL_PORT_READ_TIMEOUT_MS // read timeout（prevent lock that is hard to shut down）
                 };
                 LockObj = new object();
                 IsOpen = false;

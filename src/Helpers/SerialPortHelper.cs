@@ -210,9 +210,9 @@ namespace LanmeLia.Helpers
                 }
             }
 
-            if (!command.EndsWith("\r\n"))
+            if (!command.EndsWith(AppConstants.SERIAL_PORT_DEFAULT_NEW_LINE))
             {
-                command += "\r\n";
+                command += AppConstants.SERIAL_PORT_DEFAULT_NEW_LINE;
             }
 
             // Drops any bytes left from earlier traffic, so they are not read as part of this
@@ -339,7 +339,7 @@ namespace LanmeLia.Helpers
         private static int ResolveCommandReadTimeoutMs(string version, int currentReadTimeoutMs)
         {
             // If the port timeout is zero or less, 1000 ms is used instead.
-            int fallback = currentReadTimeoutMs > 0 ? currentReadTimeoutMs : 1000;
+            int fallback = currentReadTimeoutMs > 0 ? currentReadTimeoutMs : AppConstants.SERIAL_PORT_READ_TIMEOUT_MS;
             if (string.IsNullOrWhiteSpace(version))
             {
                 return fallback;
@@ -550,11 +550,11 @@ namespace LanmeLia.Helpers
         {
             // The probe uses 115200 baud, 8 data bits, no parity and 1 stop bit, with both DTR and
             // RTS raised. The port is disposed on every path.
-            using (var port = new SerialPort(portName, 115200, Parity.None, 8, StopBits.One))
+            using (var port = new SerialPort(portName, AppConstants.SERIAL_PORT_DEFAULT_BAUD_RATE, AppConstants.SERIAL_PORT_DEFAULT_PARITY, AppConstants.SERIAL_PORT_DEFAULT_DATA_BITS, AppConstants.SERIAL_PORT_DEFAULT_STOP_BITS))
             {
-                port.ReadTimeout = 1000;
-                port.WriteTimeout = 1000;
-                port.NewLine = "\r\n";
+                port.ReadTimeout = AppConstants.SERIAL_PORT_READ_TIMEOUT_MS;
+                port.WriteTimeout = AppConstants.SERIAL_PORT_WRITE_TIMEOUT_MS;
+                port.NewLine = AppConstants.SERIAL_PORT_DEFAULT_NEW_LINE;
                 port.DtrEnable = true;
                 port.RtsEnable = true;
 
@@ -690,7 +690,7 @@ namespace LanmeLia.Helpers
             int previousReadTimeout = tempPort.ReadTimeout;
             int effectiveReadTimeout = readTimeoutOverrideMs > 0
                 ? readTimeoutOverrideMs
-                : (previousReadTimeout > 0 ? previousReadTimeout : 1000);
+                : (previousReadTimeout > 0 ? previousReadTimeout : AppConstants.SERIAL_PORT_READ_TIMEOUT_MS);
 
             try
             {

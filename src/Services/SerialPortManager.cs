@@ -186,7 +186,7 @@ namespace LanmeLia.Services
         /// <summary>
         /// Opens a serial port, ensuring only one port is open at a time
         /// </summary>
-        public static SerialPort OpenPort(SerialPortInfo portInfo, int baudRate = 115200, PortOpenSource openSource = PortOpenSource.Dashboard)
+        public static SerialPort OpenPort(SerialPortInfo portInfo, int baudRate = AppConstants.SERIAL_PORT_DEFAULT_BAUD_RATE, PortOpenSource openSource = PortOpenSource.Dashboard)
         {
             // Close current port if one is open; a close blocked by config loading keeps that
             // port, so nothing is opened in its place.
@@ -200,10 +200,10 @@ namespace LanmeLia.Services
                 try
                 {
                     // Create new port
-                    port = new SerialPort(portInfo.PortName, baudRate, Parity.None, 8, StopBits.One)
+                    port = new SerialPort(portInfo.PortName, baudRate, AppConstants.SERIAL_PORT_DEFAULT_PARITY, AppConstants.SERIAL_PORT_DEFAULT_DATA_BITS, AppConstants.SERIAL_PORT_DEFAULT_STOP_BITS)
                     {
-                        ReadTimeout = 1000,
-                        WriteTimeout = 1000
+                        ReadTimeout = AppConstants.SERIAL_PORT_READ_TIMEOUT_MS,
+                        WriteTimeout = AppConstants.SERIAL_PORT_WRITE_TIMEOUT_MS
                     };
                     port.ErrorReceived += Port_ErrorReceived;
                     port.DataReceived += InternalDataReceived;

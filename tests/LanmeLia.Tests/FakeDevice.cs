@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using System.IO.Ports;
 using System.Text.Json;
+using LanmeLia.Helpers;
 
 namespace LanmeLia.Tests;
 
@@ -41,7 +42,7 @@ public sealed class FakeDevice : IDisposable
     /// <summary>A port set up as SerialPortManager.OpenPort sets it, already open.</summary>
     public SerialPort OpenPort()
     {
-        var port = new SerialPort(PortPath, 115200, Parity.None, 8, StopBits.One) { ReadTimeout = 1000, WriteTimeout = 1000 };
+        var port = new SerialPort(PortPath, AppConstants.SERIAL_PORT_DEFAULT_BAUD_RATE, AppConstants.SERIAL_PORT_DEFAULT_PARITY, AppConstants.SERIAL_PORT_DEFAULT_DATA_BITS, AppConstants.SERIAL_PORT_DEFAULT_STOP_BITS) { ReadTimeout = AppConstants.SERIAL_PORT_READ_TIMEOUT_MS, WriteTimeout = AppConstants.SERIAL_PORT_WRITE_TIMEOUT_MS };
         port.Open();
         return port;
     }
