@@ -876,11 +876,11 @@ namespace LanmeLia
             foreach (var key in keys)
             {
                 // Add returns true only for a new key, and Remove only for a key that was present.
-                // So "added" here means the set really changed, in either direction.
-                var added = hasChanges
+                // So keySetChanged means the set really changed, in either direction.
+                var keySetChanged = hasChanges
                     ? _changedGroupKeys.Add(key)
                     : _changedGroupKeys.Remove(key);
-                if (added)
+                if (keySetChanged)
                 {
                     changed = true;
                 }
@@ -3476,13 +3476,13 @@ namespace LanmeLia
                     ShowNotification(L("mw.export_success"));
 
                     // 打开文件夹定位文件
-                    string folderPath = saveFileDialog.FileName;
-                    if (System.IO.Directory.Exists(System.IO.Path.GetDirectoryName(folderPath)))
+                    string filePath = saveFileDialog.FileName;
+                    if (System.IO.Directory.Exists(System.IO.Path.GetDirectoryName(filePath)))
                     {
                         Process.Start(new ProcessStartInfo()
                         {
                             FileName = "explorer.exe",
-                            Arguments = "/select, \"" + folderPath + "\"",
+                            Arguments = "/select, \"" + filePath + "\"",
                             UseShellExecute = true
                         });
                     }
@@ -3799,7 +3799,7 @@ namespace LanmeLia
             ApplyDeviceConfigurations(model);
         }
 
-        // 在MainWindow类中添加关闭事件处理方法
+        // 窗口关闭时注销 SerialPortManager 事件并解除分组跟踪
         private void MainWindow_Closed(object? sender, EventArgs e)
         {
             // 注销设备型号变化事件

@@ -45,8 +45,8 @@ namespace LanmeLia.Controls
 
             // Commands are generated from the shared settings instance, not from this view's own
             // text box.
-            var commandView = AppRootSettings.Instance.CustomCommandView;
-            var generatedCommands = commandView.GenerateCustomCommands();
+            var commandSettings = AppRootSettings.Instance.CustomCommandView;
+            var generatedCommands = commandSettings.GenerateCustomCommands();
 
             if (generatedCommands.Count == 0)
             {

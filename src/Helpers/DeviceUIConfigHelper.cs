@@ -231,7 +231,7 @@ namespace LanmeLia.Helpers
                 
                 // Server sections are found by header text equal to the dictionary key; a key with
                 // no matching nested box is skipped.
-                var serverGroupBox = FindGroupBoxByName(groupBox, serverName);
+                var serverGroupBox = FindGroupBoxByHeader(groupBox, serverName);
                 if (serverGroupBox != null)
                 {
                     // A server that is turned off is collapsed, but its protocol buttons are still
@@ -299,12 +299,12 @@ namespace LanmeLia.Helpers
             }
         }
 
-        private static GroupBox FindGroupBoxByName(DependencyObject parent, string name)
+        private static GroupBox FindGroupBoxByHeader(DependencyObject parent, string header)
         {
             // The first group box in tree order with the given header wins, so duplicate headers
             // hide the later ones from this lookup.
             return FindVisualChildren<GroupBox>(parent)
-                .FirstOrDefault(gb => gb.Header?.ToString() == name);
+                .FirstOrDefault(gb => gb.Header?.ToString() == header);
         }
 
         public static void InitializeConfiguration(string configPath, string currentDeviceModel)

@@ -582,7 +582,7 @@ namespace LanmeLia.Helpers
                             if (string.IsNullOrEmpty(response))
                             {
                                 response = port.ReadLine().Trim();
-                                string blankline = port.ReadExisting().Trim();
+                                port.ReadExisting();
                             }
 
                            

@@ -109,8 +109,8 @@ namespace LanmeLia.Models
         /// <param name="deviceResponse">Response string from device</param>
         public void ParseResponse(string deviceResponse)
         {
-            string queryPrefix = deviceResponse.Contains("ACCEL:", StringComparison.OrdinalIgnoreCase) ? "ACCEL" : "DECEL";
-            string[] values = ExtractResponseValues(deviceResponse + ";", queryPrefix, 3);
+            string responseKey = deviceResponse.Contains("ACCEL:", StringComparison.OrdinalIgnoreCase) ? "ACCEL" : "DECEL";
+            string[] values = ExtractResponseValues(deviceResponse + ";", responseKey, 3);
 
             if (values.Length < 3)
             {

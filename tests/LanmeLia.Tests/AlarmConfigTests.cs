@@ -53,23 +53,23 @@ public class AlarmConfigTests
     [Fact]
     public void AccelDecel_CommandsAndReplies()
     {
-        var a = new AccelDecelAlarmConfig { UploadMethod = AlarmUploadMethod.All };
-        Assert.Equal("DECEL#", a.GetQueryCommand(false));
-        Assert.Equal("ACCEL,ON,2,3.0#", a.GenerateCommand(isAcceleration: true));
+        var alarm = new AccelDecelAlarmConfig { UploadMethod = AlarmUploadMethod.All };
+        Assert.Equal("DECEL#", alarm.GetQueryCommand(false));
+        Assert.Equal("ACCEL,ON,2,3.0#", alarm.GenerateCommand(isAcceleration: true));
 
-        a.ParseResponse("DECEL:ON,3,20");
-        Assert.Equal("DECEL,ON,3,10.0#", a.GenerateCommand(false));
-        a.ParseResponse("ACCEL:OFF,9");
-        Assert.Equal((false, AlarmUploadMethod.CallAndGprs, 0.1), (a.IsEnabled, a.UploadMethod, a.Threshold));
+        alarm.ParseResponse("DECEL:ON,3,20");
+        Assert.Equal("DECEL,ON,3,10.0#", alarm.GenerateCommand(false));
+        alarm.ParseResponse("ACCEL:OFF,9");
+        Assert.Equal((false, AlarmUploadMethod.CallAndGprs, 0.1), (alarm.IsEnabled, alarm.UploadMethod, alarm.Threshold));
 
         // The command is for the device, so its decimal point must not follow the user's culture.
         var culture = CultureInfo.CurrentCulture;
         try
         {
             CultureInfo.CurrentCulture = new CultureInfo("de-DE");
-            a.IsEnabled = true;
-            a.Threshold = 2.5;
-            Assert.Equal("ACCEL,ON,3,2.5#", a.GenerateCommand(true));
+            alarm.IsEnabled = true;
+            alarm.Threshold = 2.5;
+            Assert.Equal("ACCEL,ON,3,2.5#", alarm.GenerateCommand(true));
         }
         finally { CultureInfo.CurrentCulture = culture; }
     }
