@@ -1566,7 +1566,7 @@ namespace LanmeLia
 
             if (isConnected)
             {
-                var deviceName = string.IsNullOrWhiteSpace(currentInfo!.Description) ? "Unknown Device" : currentInfo!.Description.Trim();
+                var deviceName = string.IsNullOrWhiteSpace(currentInfo!.Description) ? "Unknown Device" : currentInfo.Description.Trim();
 
                 // 左上角
                 DeviceConnectionStatus = L("mw.connected");
@@ -1715,29 +1715,26 @@ namespace LanmeLia
 
         private void InitializeLogPanelVisibility()
         {
-            var logSplitter = LogSplitter; // 获取日志面板分割线
-            var logPanel = LogPanel; // 获取日志面板容器
-            var gridColumn = LogPanelColumn; // 获取日志面板列定义
             var visible = AppRootSettings.Instance.LogPanelVisible;
 
             if (visible)
             {
                 // 显示日志面板 - 优化恢复逻辑
-                logSplitter.Visibility = Visibility.Visible;
-                logPanel.Visibility = Visibility.Visible;
+                LogSplitter.Visibility = Visibility.Visible;
+                LogPanel.Visibility = Visibility.Visible;
 
                 // 直接使用保存的宽度，不进行额外计算
-                gridColumn.Width = new GridLength(lastLogWidth, GridUnitType.Pixel);
+                LogPanelColumn.Width = new GridLength(lastLogWidth, GridUnitType.Pixel);
                 isLogHidden = false;
             }
             else
             {
                 // 隐藏日志面板
-                logSplitter.Visibility = Visibility.Collapsed;
-                logPanel.Visibility = Visibility.Collapsed;
+                LogSplitter.Visibility = Visibility.Collapsed;
+                LogPanel.Visibility = Visibility.Collapsed;
 
                 // 调整Grid.Columns，将日志面板列的宽度设置为0
-                gridColumn.Width = new GridLength(0);
+                LogPanelColumn.Width = new GridLength(0);
                 isLogHidden = true;
             }
 
@@ -2402,9 +2399,7 @@ namespace LanmeLia
                 Title = L("mw.save_log_title")
             };
 
-            var result = saveFileDialog.ShowDialog();
-
-            if (result == true)
+            if (saveFileDialog.ShowDialog() == true)
             {
                 try
                 {
@@ -3659,14 +3654,12 @@ namespace LanmeLia
                 }
 
                 // 显示发送和响应日志
-                var sentLog = $"[Sent]: {customCommand}";
-                AppendLog(sentLog);
+                AppendLog($"[Sent]: {customCommand}");
 
                 // A command enters the history only after a send that did not throw.
                 TrackManualCommandHistory(customCommand);
 
-                var receiveLog = $"[Receive]: {response}";
-                AppendLog(receiveLog);
+                AppendLog($"[Receive]: {response}");
 
                 // 显示成功通知
                 ShowNotification(L("mw.command_sent_success", customCommand));
@@ -3793,7 +3786,7 @@ namespace LanmeLia
                               LanmeLia.Services.SerialPortManager.CurrentOpenPort.IsOpen;
 
             var model = !string.IsNullOrWhiteSpace(modelOverride)
-                ? modelOverride!
+                ? modelOverride
                 : (hasOpenPort ? LanmeLia.Services.SerialPortManager.CurrentDeviceModel : "Unknown");
 
             ApplyDeviceConfigurations(model);

@@ -397,7 +397,7 @@ namespace LanmeLia.Controls
                     // Batch scanning opens ports itself, so the single-port connection held by
                     // SerialPortManager is closed first. If the user answers No, the scan does not
                     // start.
-                    var result = MessageBox.Show($"Current comPort is open, are you sure to close now?", "Warning", MessageBoxButton.YesNo);
+                    var result = MessageBox.Show("Current comPort is open, are you sure to close now?", "Warning", MessageBoxButton.YesNo);
                     if (result == MessageBoxResult.No)
                     {
                         _mainWindow.IsBatchSettingInProgress = false;
@@ -461,8 +461,7 @@ namespace LanmeLia.Controls
                         // The timestamp is taken per row, when the row is listed, not when that
                         // port is processed.
                         string scanTime = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
-                        string description;
-                        _comPortDescriptionCache.TryGetValue(port, out description);
+                        _comPortDescriptionCache.TryGetValue(port, out string description);
 
                         _comPortCollection.Add(new ComPortModel
                         {
@@ -588,16 +587,14 @@ namespace LanmeLia.Controls
         private async Task GetDeviceIDAsync(string port)
         {
             // 1. Preparation: Get "full port description" and "initial IMEI status"
-            string portDesc;
-            _comPortDescriptionCache.TryGetValue(port, out portDesc);
+            _comPortDescriptionCache.TryGetValue(port, out string portDesc);
             string imei = "Loading...";
 
             // 2. Update UI status (immediately notify user it's loading)
             UpdateComPortItem(port, imei);
 
             // 3. Retrieve or initialize communication resources (unique between COM port and device)
-            ComPortResource comRes;
-            if (!_comPortResources.TryGetValue(port, out comRes))
+            if (!_comPortResources.TryGetValue(port, out ComPortResource comRes))
             {
                 _comPortResources[port] = new ComPortResource();
                 comRes = _comPortResources[port];
@@ -804,7 +801,7 @@ namespace LanmeLia.Controls
         #region public UI update
         private void UpdateComPortItem(string comPort, string deviceID = null, int? progressValue = null, string progressText = null)
         {
-            base.Dispatcher.Invoke(() =>
+            this.Dispatcher.Invoke(() =>
             {
                 // Rows are matched by port name. If there is no row, the update is dropped.
                 var item = _comPortCollection.FirstOrDefault(x => x.ComPort == comPort);
@@ -909,12 +906,10 @@ namespace LanmeLia.Controls
                             if (historyData.Columns[col].ColumnName.Equals("CreateTime", StringComparison.OrdinalIgnoreCase))
                             {
                                 // Attempt to convert to DateTime (compatible with SQLite text time)
-                                bool isTimeParsed = DateTime.TryParse(
+                                if (DateTime.TryParse(
                                     historyData.Rows[row][col].ToString(),
                                     out DateTime timeValue
-                                );
-
-                                if (isTimeParsed)
+                                ))
                                 {
                                     // Excel dedicated time format
                                     cell.Value = timeValue;

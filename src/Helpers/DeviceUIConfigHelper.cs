@@ -286,7 +286,7 @@ namespace LanmeLia.Helpers
                 for (var i = 0; i < System.Windows.Media.VisualTreeHelper.GetChildrenCount(depObj); i++)
                 {
                     var child = System.Windows.Media.VisualTreeHelper.GetChild(depObj, i);
-                    if (child != null && child is T t)
+                    if (child is T t)
                     {
                         yield return t;
                     }

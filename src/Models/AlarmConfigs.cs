@@ -60,7 +60,7 @@ namespace LanmeLia.Models
             CollisionThreshold = 720;
         }
 
-        public string GetQueryCommand() => $"COLLIDEALM#";
+        public string GetQueryCommand() => "COLLIDEALM#";
 
         /// <summary>
         /// Field order is switch, upload method, threshold, e.g. "COLLIDEALM,ON,1,720#" if the
@@ -140,7 +140,7 @@ namespace LanmeLia.Models
             UploadMethod = AlarmUploadMethod.GprsOnly;
         }
 
-        public string GetQueryCommand() => $"ACCALM#";
+        public string GetQueryCommand() => "ACCALM#";
 
         /// <summary>
         /// When disabled, the upload method is left out of the command and only "ACCALM,OFF#" is
@@ -148,7 +148,7 @@ namespace LanmeLia.Models
         /// </summary>
         public string GenerateCommand()
         {
-            if (!IsEnabled) return $"ACCALM,OFF#";
+            if (!IsEnabled) return "ACCALM,OFF#";
             return $"ACCALM,ON,{(int)UploadMethod}#";
         }
 
@@ -223,7 +223,7 @@ namespace LanmeLia.Models
             IdleDurationSec = 60;
         }
 
-        public string GetQueryCommand() => $"IDLEALM#";
+        public string GetQueryCommand() => "IDLEALM#";
 
         /// <summary>
         /// Duration comes before the upload method here, the reverse of the collision command, and
@@ -338,7 +338,7 @@ namespace LanmeLia.Models
             DurationSec = 5;
         }
 
-        public string GetQueryCommand() => $"VEHALM#";
+        public string GetQueryCommand() => "VEHALM#";
 
         /// <summary>
         /// Field order is switch, start mV, shutdown mV, offset mV, duration, method; ParseResponse
@@ -411,7 +411,7 @@ namespace LanmeLia.Models
             UploadMethod = AlarmUploadMethod.GprsOnly;
         }
 
-        public string GetQueryCommand() => $"POWERONALM#";
+        public string GetQueryCommand() => "POWERONALM#";
 
         public string GenerateCommand()
             => $"POWERONALM,{(IsEnabled ? "ON" : "OFF")},{(int)UploadMethod}#";
@@ -496,7 +496,7 @@ namespace LanmeLia.Models
             CSpeedKmh = 120;
         }
 
-        public string GetQueryCommand() => $"NSPEEDALM#";
+        public string GetQueryCommand() => "NSPEEDALM#";
 
         public string GenerateCommand()
             => $"NSPEEDALM,{(IsEnabled ? "ON" : "OFF")},{BSeconds},{CSpeedKmh},{(int)UploadMethod}#";

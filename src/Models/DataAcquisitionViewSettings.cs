@@ -4,7 +4,6 @@ using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Windows;
 using System.Windows.Data;
-using LanmeLia.Models;
 
 namespace LanmeLia.Models
 {
@@ -162,17 +161,17 @@ namespace LanmeLia.Models
         {
             // The ";" is appended to mark the end of the reply for the extractor; some replies may
             // come without one.
-            var values = BaseConfig.ExtractResponseValues(deviceResponse + ";", "TIMER", 2);
+            var values = ExtractResponseValues(deviceResponse + ";", "TIMER", 2);
             if (values.Length >= 2)
             {
                 // The return value is ignored. Whatever TryParseUInt writes to the out value is
                 // assigned as is, including on a failed or out-of-range parse. Valid range is
                 // 5-18000 s.
-                BaseConfig.TryParseUInt(values[0], out uint accOnInterval, 5, 18000);
+                TryParseUInt(values[0], out uint accOnInterval, 5, 18000);
                 AccOnIntervalSec = accOnInterval;
 
                 // Parsed and assigned the same way as the ACC-on value.
-                BaseConfig.TryParseUInt(values[1], out uint accOffInterval, 5, 18000);
+                TryParseUInt(values[1], out uint accOffInterval, 5, 18000);
                 AccOffIntervalSec = accOffInterval;
             }
         }
@@ -258,7 +257,7 @@ namespace LanmeLia.Models
             {
                 // When turned off, no angle or time is sent, so the device keeps whatever it had
                 // before.
-                return $"ANGLEREP,OFF#";
+                return "ANGLEREP,OFF#";
             }
         }
 
@@ -268,7 +267,7 @@ namespace LanmeLia.Models
         public void ParseResponse(string deviceResponse)
         {
             // A ";" is appended, as in the TIMER and HBT parsers, so a reply without one still matches.
-            var values = BaseConfig.ExtractResponseValues(deviceResponse + ";", "ANGLEREP", 4);
+            var values = ExtractResponseValues(deviceResponse + ";", "ANGLEREP", 4);
             // An empty or unrecognised reply leaves every field unchanged.
             if (values.Length == 0) return;
 
@@ -281,10 +280,10 @@ namespace LanmeLia.Models
             {
                 // The return value is ignored, so the out value is assigned even when the parse
                 // fails. Ranges are 10-180° and 1-30 s.
-                BaseConfig.TryParseUInt(values[1], out uint angle, 10, 180);
+                TryParseUInt(values[1], out uint angle, 10, 180);
                 AngleThreshold = angle;
 
-                BaseConfig.TryParseUInt(values[2], out uint detectionTime, 1, 30);
+                TryParseUInt(values[2], out uint detectionTime, 1, 30);
                 DetectionTimeSec = detectionTime;
             }
         }
@@ -357,13 +356,13 @@ namespace LanmeLia.Models
         public void ParseResponse(string deviceResponse)
         {
             // Parsed the same way as the TIMER reply, but with a lower bound of 10 s.
-            var values = BaseConfig.ExtractResponseValues(deviceResponse + ";", "HBT", 2);
+            var values = ExtractResponseValues(deviceResponse + ";", "HBT", 2);
             if (values.Length >= 2)
             {
-                BaseConfig.TryParseUInt(values[0], out uint accOnInterval, 10, 18000);
+                TryParseUInt(values[0], out uint accOnInterval, 10, 18000);
                 AccOnIntervalSec = accOnInterval;
 
-                BaseConfig.TryParseUInt(values[1], out uint accOffInterval, 10, 18000);
+                TryParseUInt(values[1], out uint accOffInterval, 10, 18000);
                 AccOffIntervalSec = accOffInterval;
             }
         }
@@ -549,18 +548,18 @@ namespace LanmeLia.Models
         private void ParseLowPowerResponse(string deviceResponse)
         {
             // Looked up by name, so the order of fields within the reply does not matter.
-            var swValues = BaseConfig.ExtractResponseValues(deviceResponse, "sw", 1);
+            var swValues = ExtractResponseValues(deviceResponse, "sw", 1);
             // A missing "sw" field reads as disabled.
             string swStatus = swValues.FirstOrDefault() ?? "0";
             LowPowerEnabled = swStatus == "1";
 
-            var timeValues = BaseConfig.ExtractResponseValues(deviceResponse, "time", 1);
+            var timeValues = ExtractResponseValues(deviceResponse, "time", 1);
             // Keeps what stands before the "min" unit, so "300min*hh" becomes "300". If "time" is
             // missing, the value passed on is null.
             string timeValue = timeValues.FirstOrDefault()?.Split("min")[0].Trim();
             // The return value is ignored, so a null or out-of-range value is still assigned
             // through the out parameter. Valid range is 30-720 minutes.
-            BaseConfig.TryParseUInt(timeValue, out uint wakeupInterval, 30, 720);
+            TryParseUInt(timeValue, out uint wakeupInterval, 30, 720);
             LowPowerWakeupMin = wakeupInterval;
         }
 
@@ -729,12 +728,12 @@ namespace LanmeLia.Models
         {
             // The ";" marks the end of the reply for the extractor. An unrecognised reply leaves
             // the wake-up time unchanged.
-            var values = BaseConfig.ExtractResponseValues(deviceResponse + ";", "SENDS", 1);
+            var values = ExtractResponseValues(deviceResponse + ";", "SENDS", 1);
             if (values.Length == 0) return;
 
             // The range is 0-300, and 0 means always on. The return value is ignored, so the out
             // value is assigned even on a failed parse.
-            BaseConfig.TryParseUInt(values[0], out uint wakeupTime, 0, 300);
+            TryParseUInt(values[0], out uint wakeupTime, 0, 300);
             WakeupTimeMin = wakeupTime;
         }
 
@@ -744,23 +743,23 @@ namespace LanmeLia.Models
         /// </summary>
         private void ParseSensorSetResponse(string deviceResponse)
         {
-            var values = BaseConfig.ExtractResponseValues(deviceResponse + ";", "SENSORSET", 4);
+            var values = ExtractResponseValues(deviceResponse + ";", "SENSORSET", 4);
             // All four values must be present, or nothing changes. A partial reply never updates
             // only some of the fields.
             if (values.Length < 4) return;
 
             // Each field has its own range: 10-300 s, 1-20, 1-20 and 1-3 s. The out value is
             // assigned even when a parse fails.
-            BaseConfig.TryParseUInt(values[0], out uint detectionTime, 10, 300);
+            TryParseUInt(values[0], out uint detectionTime, 10, 300);
             DetectionTimeSec = detectionTime;
 
-            BaseConfig.TryParseUInt(values[1], out uint gpsThreshold, 1, 20);
+            TryParseUInt(values[1], out uint gpsThreshold, 1, 20);
             GpsTriggerThreshold = gpsThreshold;
 
-            BaseConfig.TryParseUInt(values[2], out uint alarmThreshold, 1, 20);
+            TryParseUInt(values[2], out uint alarmThreshold, 1, 20);
             AlarmTriggerThreshold = alarmThreshold;
 
-            BaseConfig.TryParseUInt(values[3], out uint detectionInterval, 1, 3);
+            TryParseUInt(values[3], out uint detectionInterval, 1, 3);
             DetectionIntervalSec = detectionInterval;
         }
 

@@ -68,7 +68,7 @@ namespace LanmeLia.Models
         {
             if (!IsEnabled)
             {
-                return $"BATALM,OFF#";
+                return "BATALM,OFF#";
             }
 
             return $"BATALM,ON,{(int)UploadMethod}#";

@@ -98,7 +98,7 @@ namespace LanmeLia.Models
         {
             if (!IsEnabled)
             {
-                return $"SPEED,OFF#";
+                return "SPEED,OFF#";
             }
 
             // Format: SPEED,ON,<B>,<C>,<A>#

@@ -98,7 +98,7 @@ namespace LanmeLia.Models
         {
             if (!IsEnabled)
             {
-                return $"POWERALM,OFF#";
+                return "POWERALM,OFF#";
             }
 
             return $"POWERALM,ON,{(int)UploadMethod},{T1Seconds},{T2Seconds}#";

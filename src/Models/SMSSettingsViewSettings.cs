@@ -266,7 +266,7 @@ namespace LanmeLia.Models
         public string GenerateDeleteCommand()
         {
             // Clears slots 1 to 3 no matter which of them currently hold numbers.
-            return $"SOS,D,1,2,3#";
+            return "SOS,D,1,2,3#";
         }
 
         /// <summary>
@@ -363,7 +363,7 @@ namespace LanmeLia.Models
         /// </summary>
         public string GenerateDeleteCommand()
         {
-            return $"CENTER,D#";
+            return "CENTER,D#";
         }
 
         /// <summary>
@@ -404,7 +404,7 @@ namespace LanmeLia.Models
                     // Strips every ";" from the captured number and trims it. If the number group
                     // did not take part in the match, its Value is an empty string, so the slot is
                     // cleared.
-                    string number = match.Groups["number"].Value?.Replace(";", "").Trim() ?? string.Empty;
+                    string number = match.Groups["number"].Value.Replace(";", "").Trim();
 
                     switch (prefix)
                     {
@@ -756,10 +756,10 @@ namespace LanmeLia.Models
             // whole match make five, so a successful match always has Count equal to 5.
             if (!match.Success || match.Groups.Count != 5)
                 return;
-            TryParseInt(match.Groups[1].Value, out int useDomain, int.MinValue, int.MaxValue);
+            TryParseInt(match.Groups[1].Value, out int useDomain);
             string domainOrIp = match.Groups[2].Value.Trim();
             TryParseUInt(match.Groups[3].Value, out uint port, 1, 65535);
-            TryParseInt(match.Groups[4].Value, out int protocol, int.MinValue, int.MaxValue);
+            TryParseInt(match.Groups[4].Value, out int protocol);
             UseDomain = useDomain == 1;
             DomainOrIp = domainOrIp;
             Port = port;

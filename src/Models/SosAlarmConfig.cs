@@ -68,7 +68,7 @@ namespace LanmeLia.Models
         {
             if (!IsEnabled)
             {
-                return $"SOSALM,OFF#";
+                return "SOSALM,OFF#";
             }
 
             return $"SOSALM,ON,{(int)UploadMethod}#";

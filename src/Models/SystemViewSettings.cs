@@ -145,40 +145,40 @@ namespace LanmeLia.Models
         public void ApplyLocalization()
         {
             // Mileage
-            Mileage.MileageControlTooltip = Models.SystemViewSettings.LT("tooltip.system.mileage.control", Mileage.MileageControlTooltip);
-            Mileage.MileageFunctionSwitchTooltip = Models.SystemViewSettings.LT("tooltip.system.mileage.switch", Mileage.MileageFunctionSwitchTooltip);
+            Mileage.MileageControlTooltip = LT("tooltip.system.mileage.control", Mileage.MileageControlTooltip);
+            Mileage.MileageFunctionSwitchTooltip = LT("tooltip.system.mileage.switch", Mileage.MileageFunctionSwitchTooltip);
 
             // Virtual ACC
-            VirtualAcc.VirtualAccControlTooltip = Models.SystemViewSettings.LT("tooltip.system.virtual_acc.control", VirtualAcc.VirtualAccControlTooltip);
-            VirtualAcc.VirtualAccSwitchTooltip = Models.SystemViewSettings.LT("tooltip.system.virtual_acc.switch", VirtualAcc.VirtualAccSwitchTooltip);
-            VirtualAcc.Din1Tooltip = Models.SystemViewSettings.LT("tooltip.system.virtual_acc.din1", VirtualAcc.Din1Tooltip);
-            VirtualAcc.AccelerometerTooltip = Models.SystemViewSettings.LT("tooltip.system.virtual_acc.accelerometer", VirtualAcc.AccelerometerTooltip);
-            VirtualAcc.PowerVoltageTooltip = Models.SystemViewSettings.LT("tooltip.system.virtual_acc.power_voltage", VirtualAcc.PowerVoltageTooltip);
-            VirtualAcc.VibrationsTooltip = Models.SystemViewSettings.LT("tooltip.system.virtual_acc.vibrations", VirtualAcc.VibrationsTooltip);
-            VirtualAcc.DetectionRangeTooltip = Models.SystemViewSettings.LT("tooltip.system.virtual_acc.detection_range", VirtualAcc.DetectionRangeTooltip);
-            VirtualAcc.HighVoltageTooltip = Models.SystemViewSettings.LT("tooltip.system.virtual_acc.high_voltage", VirtualAcc.HighVoltageTooltip);
-            VirtualAcc.LowVoltageTooltip = Models.SystemViewSettings.LT("tooltip.system.virtual_acc.low_voltage", VirtualAcc.LowVoltageTooltip);
+            VirtualAcc.VirtualAccControlTooltip = LT("tooltip.system.virtual_acc.control", VirtualAcc.VirtualAccControlTooltip);
+            VirtualAcc.VirtualAccSwitchTooltip = LT("tooltip.system.virtual_acc.switch", VirtualAcc.VirtualAccSwitchTooltip);
+            VirtualAcc.Din1Tooltip = LT("tooltip.system.virtual_acc.din1", VirtualAcc.Din1Tooltip);
+            VirtualAcc.AccelerometerTooltip = LT("tooltip.system.virtual_acc.accelerometer", VirtualAcc.AccelerometerTooltip);
+            VirtualAcc.PowerVoltageTooltip = LT("tooltip.system.virtual_acc.power_voltage", VirtualAcc.PowerVoltageTooltip);
+            VirtualAcc.VibrationsTooltip = LT("tooltip.system.virtual_acc.vibrations", VirtualAcc.VibrationsTooltip);
+            VirtualAcc.DetectionRangeTooltip = LT("tooltip.system.virtual_acc.detection_range", VirtualAcc.DetectionRangeTooltip);
+            VirtualAcc.HighVoltageTooltip = LT("tooltip.system.virtual_acc.high_voltage", VirtualAcc.HighVoltageTooltip);
+            VirtualAcc.LowVoltageTooltip = LT("tooltip.system.virtual_acc.low_voltage", VirtualAcc.LowVoltageTooltip);
 
             // Time Zone
-            TimeZone.TimeZoneControlTooltip = Models.SystemViewSettings.LT("tooltip.system.timezone.control", TimeZone.TimeZoneControlTooltip);
-            TimeZone.TimeZoneAdaptationTooltip = Models.SystemViewSettings.LT("tooltip.system.timezone.adaptation", TimeZone.TimeZoneAdaptationTooltip);
-            TimeZone.ManualTimeZoneSettingTooltip = Models.SystemViewSettings.LT("tooltip.system.timezone.manual", TimeZone.ManualTimeZoneSettingTooltip);
-            TimeZone.TimeZoneEastWestTooltip = Models.SystemViewSettings.LT("tooltip.system.timezone.east_west", TimeZone.TimeZoneEastWestTooltip);
-            TimeZone.TimeZoneHourOffsetTooltip = Models.SystemViewSettings.LT("tooltip.system.timezone.hour_offset", TimeZone.TimeZoneHourOffsetTooltip);
-            TimeZone.TimeZoneHalfHourOffsetTooltip = Models.SystemViewSettings.LT("tooltip.system.timezone.half_hour_offset", TimeZone.TimeZoneHalfHourOffsetTooltip);
+            TimeZone.TimeZoneControlTooltip = LT("tooltip.system.timezone.control", TimeZone.TimeZoneControlTooltip);
+            TimeZone.TimeZoneAdaptationTooltip = LT("tooltip.system.timezone.adaptation", TimeZone.TimeZoneAdaptationTooltip);
+            TimeZone.ManualTimeZoneSettingTooltip = LT("tooltip.system.timezone.manual", TimeZone.ManualTimeZoneSettingTooltip);
+            TimeZone.TimeZoneEastWestTooltip = LT("tooltip.system.timezone.east_west", TimeZone.TimeZoneEastWestTooltip);
+            TimeZone.TimeZoneHourOffsetTooltip = LT("tooltip.system.timezone.hour_offset", TimeZone.TimeZoneHourOffsetTooltip);
+            TimeZone.TimeZoneHalfHourOffsetTooltip = LT("tooltip.system.timezone.half_hour_offset", TimeZone.TimeZoneHalfHourOffsetTooltip);
 
             // Static Point
-            StaticPoint.StaticPointControlTooltip = Models.SystemViewSettings.LT("tooltip.system.static_point.control", StaticPoint.StaticPointControlTooltip);
-            StaticPoint.StaticPointGPSTooltip = Models.SystemViewSettings.LT("tooltip.system.static_point.gps", StaticPoint.StaticPointGPSTooltip);
+            StaticPoint.StaticPointControlTooltip = LT("tooltip.system.static_point.control", StaticPoint.StaticPointControlTooltip);
+            StaticPoint.StaticPointGPSTooltip = LT("tooltip.system.static_point.gps", StaticPoint.StaticPointGPSTooltip);
 
             // Low Power
-            LowPower.LowPowerControlTooltip = Models.SystemViewSettings.LT("tooltip.system.low_power.control", LowPower.LowPowerControlTooltip);
-            LowPower.LowPowerModeSwitchTooltip = Models.SystemViewSettings.LT("tooltip.system.low_power.switch", LowPower.LowPowerModeSwitchTooltip);
-            LowPower.WakeUpIntervalTooltip = Models.SystemViewSettings.LT("tooltip.system.low_power.wake_up_interval", LowPower.WakeUpIntervalTooltip);
+            LowPower.LowPowerControlTooltip = LT("tooltip.system.low_power.control", LowPower.LowPowerControlTooltip);
+            LowPower.LowPowerModeSwitchTooltip = LT("tooltip.system.low_power.switch", LowPower.LowPowerModeSwitchTooltip);
+            LowPower.WakeUpIntervalTooltip = LT("tooltip.system.low_power.wake_up_interval", LowPower.WakeUpIntervalTooltip);
 
             // Relay
-            Relay.RelayControlTooltip = Models.SystemViewSettings.LT("tooltip.system.relay.control", Relay.RelayControlTooltip);
-            Relay.RelayStateTooltip = Models.SystemViewSettings.LT("tooltip.system.relay.state", Relay.RelayStateTooltip);
+            Relay.RelayControlTooltip = LT("tooltip.system.relay.control", Relay.RelayControlTooltip);
+            Relay.RelayStateTooltip = LT("tooltip.system.relay.state", Relay.RelayStateTooltip);
         }
 
         /// <summary>
@@ -208,7 +208,7 @@ namespace LanmeLia.Models
         /// <returns>RESET#命令</returns>
         public string GenerateRebootCommand()
         {
-            return $"RESET#";
+            return "RESET#";
         }
     }
 
@@ -286,11 +286,11 @@ namespace LanmeLia.Models
         /// <returns>里程命令</returns>
         public string GenerateMileageCommand()
         {
-            if (IsEnabled == false)
+            if (!IsEnabled)
             {
-                return $"MILEAGE,OFF#";
+                return "MILEAGE,OFF#";
             }
-            return $"MILEAGE,ON,0#";
+            return "MILEAGE,ON,0#";
         }
     }
     #endregion

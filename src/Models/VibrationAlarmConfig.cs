@@ -68,7 +68,7 @@ namespace LanmeLia.Models
         {
             if (!IsEnabled)
             {
-                return $"SENALM,OFF#";
+                return "SENALM,OFF#";
             }
 
             return $"SENALM,ON,{(int)UploadMethod}#";
