@@ -768,7 +768,7 @@ namespace LanmeLia.Models
 
     #endregion
 
-    #region Static Point Config Converters
+    #region Device Visibility Converters
 
     /// <summary>
     /// Multi-value converter to determine group visibility based on device config
