@@ -1663,12 +1663,10 @@ namespace LanmeLia
             // 只要当前在 DeviceDetailPage 就跳回 dashboard
             if (MainContentPanel.Content is LanmeLia.Controls.DeviceDetailPage)
             {
-                var dashboard = new DashboardView();
-                SetMainContent(dashboard);
+                // The new dashboard lists the ports when it loads.
+                SetMainContent(new DashboardView());
                 ResetNavButtons();
                 DashboardBtn.Style = (Style)FindResource("SelectedNavButtonStyle");
-                // 跳转完成后再刷新一次端口，确保列表和状态正确
-                dashboard.RefreshPortsAfterDisconnect();
                 ShowNotification("Device disconnected. Returned to Dashboard.");
                 AppendLog("Device disconnected while on detail page. Navigated to Dashboard and refreshed ports.");
             }
