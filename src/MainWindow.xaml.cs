@@ -1678,7 +1678,7 @@ namespace LanmeLia
         /// </summary>
         private void DiscardPendingChangesAfterPortClosed()
         {
-            var settingsPath = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Config", "settings.json");
+            var settingsPath = AppRootSettings.SettingsFilePath;
 
             _suppressChangedGroupTracking = true;
             try
