@@ -106,8 +106,7 @@ public class DeviceUIConfigServiceTests
     }
 
     private static int? CenterMaxNumbers() =>
-        DeviceUIConfigService.GetCurrentDeviceConfig()?.GetViewConfig("SMSSettingsView")
-            ?.GetGroupBoxConfig("Center Number & SMS Alarms")?.MaxNumbers;
+        DeviceUIConfigService.GetGroupBoxConfig("SMSSettingsView", "Center Number & SMS Alarms")?.MaxNumbers;
 
     private static void AssertNoConfiguration()
     {
